@@ -28,3 +28,38 @@ public sealed class DiscoverySettings
     public bool SnmpDiscoveryEnabled { get; set; }
     public bool MacVendorLookupEnabled { get; set; } = true;
 }
+
+public enum DiscoveryScanProfile
+{
+    Fast,
+    Full
+}
+
+public enum DiscoveryScheduleMode
+{
+    Disabled,
+    ManualOnly,
+    Every15Minutes,
+    Every30Minutes,
+    Hourly,
+    Daily,
+    DailyAtTime
+}
+
+public sealed class DiscoveryProfile
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public DiscoveryScanProfile Profile { get; set; }
+    public bool IsBuiltIn { get; set; }
+    public bool UseArp { get; set; }
+    public bool UsePing { get; set; }
+    public bool UseHostnameLookup { get; set; }
+    public bool UseTcpProbe { get; set; }
+    public bool UseHttpProbe { get; set; }
+    public bool UseSnmpProbe { get; set; }
+    public List<int> TcpPorts { get; set; } = [];
+    public int PingTimeoutMs { get; set; }
+    public int TcpTimeoutMs { get; set; }
+    public int MaxParallelism { get; set; }
+}

@@ -87,7 +87,7 @@ public sealed class DiscordNotificationProvider : INotificationProvider
     {
         if (!Uri.TryCreate(SecretProtector.Unprotect(config.Notifications.Discord.WebhookUrlProtected), UriKind.Absolute, out var uri))
         {
-            return NotificationProviderResult.Failed(Channel, target: "", error: "Discord webhook URL is invalid");
+            return NotificationProviderResult.Failed(Channel, target: "", message: "Discord webhook URL is invalid");
         }
 
         var result = await SendDiscordPayloadAsync(uri, message, includeComponents: true, cancellationToken);
@@ -217,7 +217,7 @@ public sealed class WebhookNotificationProvider : INotificationProvider
     {
         if (!Uri.TryCreate(SecretProtector.Unprotect(config.Notifications.Webhook.UrlProtected), UriKind.Absolute, out var uri))
         {
-            return NotificationProviderResult.Failed(Channel, target: "", error: "Webhook URL is invalid");
+            return NotificationProviderResult.Failed(Channel, target: "", message: "Webhook URL is invalid");
         }
 
         var payload = new
@@ -273,7 +273,7 @@ public sealed class MaxNotificationProvider : INotificationProvider
         var max = config.Notifications.Max;
         if (!Uri.TryCreate(max.ApiUrl, UriKind.Absolute, out var uri))
         {
-            return NotificationProviderResult.Failed(Channel, target: "", error: "MAX API URL is invalid");
+            return NotificationProviderResult.Failed(Channel, target: "", message: "MAX API URL is invalid");
         }
 
         var token = SecretProtector.Unprotect(max.TokenProtected);

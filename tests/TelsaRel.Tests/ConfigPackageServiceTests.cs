@@ -1,0 +1,75 @@
+using System.Text.Json;
+using TelsaRel.App.Infrastructure;
+using TelsaRel.App.Models;
+
+namespace TelsaRel.Tests;
+
+public sealed class ConfigPackageServiceTests
+{
+    [Fact]
+    public async Task ExportThenImport_GivesTheSameConfig()
+    {
+        var config = DefaultConfigFactory.Create();
+        ConfigFileService.Normalize(config);
+        var path = Path.Combine(TestData.NewDirectory(), "package.json");
+
+        await ConfigPackageService.ExportAsync(config, path, "tech", "перед сменой роутера", includeProtectedSecrets: true);
+        var package = await ConfigPackageService.ImportAsync(path);
+
+        Assert.Equal("tech", package.CreatedBy);
+        Assert.Equal(config.Devices.Count, package.Summary.DeviceCount);
+        Assert.Equal(
+            JsonSerializer.Serialize(config.Devices, JsonConfigSerializer.Options),
+            JsonSerializer.Serialize(package.Config.Devices, JsonConfigSerializer.Options));
+        Assert.Equal(config.App.Users[0].PasswordProtected, package.Config.App.Users[0].PasswordProtected);
+    }
+
+    [Fact]
+    public void ReadPackage_RefusesAChangedPackage()
+    {
+        var package = ConfigPackageService.CreatePackage(DefaultConfigFactory.Create(), "tech", "", false);
+        package.Config.Devices[0].Host = "10.9.9.9";
+        var json = JsonSerializer.Serialize(package, JsonConfigSerializer.Options);
+
+        var error = Assert.Throws<InvalidOperationException>(() => ConfigPackageService.ReadPackage(json));
+        Assert.Contains("Checksum", error.Message);
+    }
+
+    [Fact]
+    public void Secrets_AreStrippedUnlessAskedAndMergedBackFromTheExistingConfig()
+    {
+        var existing = DefaultConfigFactory.Create();
+        existing.Notifications.TelegramBotTokenProtected = "123:abc";
+        existing.Notifications.Max.TokenProtected = "max-token";
+        ConfigFileService.Normalize(existing);
+
+        var stripped = ConfigPackageService.CreatePackage(existing, "tech", "", includeProtectedSecrets: false);
+        var kept = ConfigPackageService.CreatePackage(existing, "tech", "", includeProtectedSecrets: true);
+
+        Assert.Equal("", stripped.Config.Notifications.TelegramBotTokenProtected);
+        Assert.Equal("", stripped.Config.App.Users[0].PasswordProtected);
+        Assert.False(stripped.Summary.SecretsIncluded);
+        Assert.Equal(existing.Notifications.TelegramBotTokenProtected, kept.Config.Notifications.TelegramBotTokenProtected);
+
+        ConfigPackageService.MergeMissingProtectedSecrets(stripped.Config, existing);
+        Assert.Equal("123:abc", SecretProtector.Unprotect(stripped.Config.Notifications.TelegramBotTokenProtected));
+        Assert.Equal("max-token", SecretProtector.Unprotect(stripped.Config.Notifications.Max.TokenProtected));
+        Assert.Equal(existing.App.Users[0].PasswordProtected, stripped.Config.App.Users[0].PasswordProtected);
+    }
+
+    [Fact]
+    public void Diff_NamesAddedRemovedAndChangedDevices()
+    {
+        var before = DefaultConfigFactory.Create();
+        var after = ConfigPackageService.Clone(before);
+        after.Devices.RemoveAll(device => device.Id == "internet-public");
+        after.Devices.Add(new DeviceConfig { Id = "cam-1", Name = "Камера входа", Host = "192.168.1.50" });
+        after.Devices[0].Host = "192.168.1.254";
+
+        var diff = ConfigPackageService.Diff(before, after);
+
+        Assert.Contains("Устройство: Камера входа", diff.Added);
+        Assert.Contains("Устройство: Внешний интернет", diff.Removed);
+        Assert.Contains("Основной роутер: host 192.168.1.1 -> 192.168.1.254", diff.Changed);
+    }
+}
