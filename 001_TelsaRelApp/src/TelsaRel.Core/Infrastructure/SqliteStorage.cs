@@ -162,7 +162,7 @@ public sealed class SqliteStorage(string databasePath)
             DELETE FROM notification_deliveries WHERE timestamp < $before;
             """,
             cancellationToken,
-            ("$before", DateTimeOffset.UtcNow.AddDays(-Math.Max(1, retentionDays)).UtcTicks));
+            ("$before", DateTimeOffset.UtcNow.AddDays(-retentionDays).UtcTicks));
 
     public Task<List<DiscoveryScanResult>> LoadRecentDiscoveryScanResultsAsync(int count, CancellationToken cancellationToken = default) =>
         LoadJsonAsync<DiscoveryScanResult>("SELECT data FROM discovery_scans ORDER BY completed_at DESC LIMIT $count", cancellationToken, ("$count", count));
