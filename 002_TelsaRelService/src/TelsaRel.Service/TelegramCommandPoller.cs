@@ -99,8 +99,8 @@ public sealed class TelegramCommandPoller : IDisposable
             return;
         }
 
-        var reply = await ExecuteCommandAsync(text, engine, storage, cancellationToken);
-        await SendMessageAsync(token, chatId, reply, cancellationToken);
+        var answer = await ExecuteCommandAsync(text, engine, storage, cancellationToken);
+        await SendMessageAsync(token, chatId, answer, cancellationToken);
     }
 
     private static bool IsSupportedTextCommand(string text)
@@ -140,7 +140,7 @@ public sealed class TelegramCommandPoller : IDisposable
                 return "Устройство не найдено: " + argument;
             }
 
-            await engine.SilenceDeviceAsync(device.Device, "Telegram", "manual", "Заглушено через Telegram", cancellationToken);
+            await engine.SetMutedAsync(device, true, "Telegram", cancellationToken);
             return "Устройство заглушено: " + device.Device.Name;
         }
 
@@ -160,7 +160,7 @@ public sealed class TelegramCommandPoller : IDisposable
                 return "Устройство не найдено: " + argument;
             }
 
-            await engine.StartMaintenanceAsync(device, endsAt, "Telegram", cancellationToken);
+            await engine.SetMaintenanceAsync(device, endsAt - DateTimeOffset.Now, "Telegram", cancellationToken);
             return $"Обслуживание включено: {device.Device.Name}, {Math.Max(0, (int)(endsAt - DateTimeOffset.Now).TotalMinutes)} мин.";
         }
 
