@@ -1,6 +1,6 @@
 // Stand-in for the vendor's update feed of RENVETRA NetWatch, which UpdateCheckService reads. It listens on a loopback
 // URL and keeps whatever an operator publishes: a POST or PUT to any path stores its body as the feed
-// (e.g. { "version": "1.2.0", "url": "http://127.0.0.1:8789/NetWatchSetup-1.2.0.exe" }), a GET of that path serves it
+// (e.g. { "version": "1.2.0", "url": "http://127.0.0.1:8790/NetWatchSetup-1.2.0.exe" }), a GET of that path serves it
 // back as JSON (404 while nothing is published there). Every request is recorded.
 using System.Collections.Concurrent;
 using System.Net;
