@@ -16,6 +16,7 @@ public sealed class TelegramCommandPoller : IDisposable
     };
 
     private long _offset = LoadOffset();
+    private string _apiUrl = "";
 
     public async Task PollAsync(AppConfig config, MonitoringEngine engine, SqliteStorage storage, CancellationToken cancellationToken)
     {
@@ -33,7 +34,8 @@ public sealed class TelegramCommandPoller : IDisposable
             return;
         }
 
-        var url = $"https://api.telegram.org/bot{token}/getUpdates?timeout=0&offset={_offset}";
+        _apiUrl = config.Notifications.TelegramApiUrl.TrimEnd('/');
+        var url = $"{_apiUrl}/bot{token}/getUpdates?timeout=0&offset={_offset}";
         using var response = await _httpClient.GetAsync(url, cancellationToken);
         var body = await response.Content.ReadAsStringAsync(cancellationToken);
         if (!response.IsSuccessStatusCode)
@@ -211,7 +213,7 @@ public sealed class TelegramCommandPoller : IDisposable
             ["text"] = text
         });
 
-        using var response = await _httpClient.PostAsync($"https://api.telegram.org/bot{token}/sendMessage", content, cancellationToken);
+        using var response = await _httpClient.PostAsync($"{_apiUrl}/bot{token}/sendMessage", content, cancellationToken);
         if (!response.IsSuccessStatusCode)
         {
             Serilog.Log.Warning("Telegram command reply failed: {Status}", response.StatusCode);
@@ -232,7 +234,7 @@ public sealed class TelegramCommandPoller : IDisposable
             ["show_alert"] = "false"
         });
 
-        using var response = await _httpClient.PostAsync($"https://api.telegram.org/bot{token}/answerCallbackQuery", content, cancellationToken);
+        using var response = await _httpClient.PostAsync($"{_apiUrl}/bot{token}/answerCallbackQuery", content, cancellationToken);
         if (!response.IsSuccessStatusCode)
         {
             Serilog.Log.Warning("Telegram answerCallbackQuery failed: {Status}", response.StatusCode);

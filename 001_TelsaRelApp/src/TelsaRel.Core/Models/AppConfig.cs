@@ -79,6 +79,7 @@ public sealed class NotificationSettings
     public bool TelegramEnabled { get; set; }
     public string TelegramBotTokenProtected { get; set; } = "";
     public string TelegramChatId { get; set; } = "";
+    public string TelegramApiUrl { get; set; } = "https://api.telegram.org";
     public DiscordNotificationSettings Discord { get; set; } = new();
     public EmailNotificationSettings Email { get; set; } = new();
     public WebhookNotificationSettings Webhook { get; set; } = new();

@@ -32,7 +32,7 @@ public sealed class TelegramNotificationProvider : INotificationProvider
             return NotificationProviderResult.Failed(Channel, chatId, "Telegram token is empty or cannot be decrypted");
         }
 
-        var url = $"https://api.telegram.org/bot{token}/sendMessage";
+        var url = $"{config.Notifications.TelegramApiUrl.TrimEnd('/')}/bot{token}/sendMessage";
         using var content = new FormUrlEncodedContent(new Dictionary<string, string>
         {
             ["chat_id"] = chatId,

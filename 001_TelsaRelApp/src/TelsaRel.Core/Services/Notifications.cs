@@ -46,12 +46,12 @@ public static class NotificationCommandProcessor
 
         if (command.Equals("help", StringComparison.OrdinalIgnoreCase))
         {
-            return NotificationCommandResult.Ok(HelpText());
+            return NotificationCommandResult.Ok(HelpText(), command: NotificationCommand.Help);
         }
 
         if (command.Equals("status", StringComparison.OrdinalIgnoreCase))
         {
-            return NotificationCommandResult.Ok(BuildStatus(engine), BuildStatusData(engine));
+            return NotificationCommandResult.Ok(BuildStatus(engine), BuildStatusData(engine), NotificationCommand.Status);
         }
 
         if (TryReadArgument(command, ["ack"], out var incidentKey))
@@ -59,7 +59,7 @@ public static class NotificationCommandProcessor
             var incident = await FindIncidentAsync(storage, incidentKey, cancellationToken);
             if (incident is null)
             {
-                return NotificationCommandResult.Failed("Incident not found: " + incidentKey);
+                return NotificationCommandResult.Failed("Incident not found: " + incidentKey, NotificationCommand.Ack);
             }
 
             await engine.AcknowledgeIncidentAsync(incident, actor, "Accepted from " + actor, cancellationToken);
@@ -68,7 +68,7 @@ public static class NotificationCommandProcessor
                 incident.Id,
                 incident.DeviceId,
                 incident.DeviceName
-            });
+            }, NotificationCommand.Ack);
         }
 
         if (TryReadArgument(command, ["mute"], out var muteKey))
@@ -76,11 +76,11 @@ public static class NotificationCommandProcessor
             var state = FindDevice(engine, muteKey);
             if (state is null)
             {
-                return NotificationCommandResult.Failed("Device not found: " + muteKey);
+                return NotificationCommandResult.Failed("Device not found: " + muteKey, NotificationCommand.Mute);
             }
 
             await engine.SetMutedAsync(state, true, actor, cancellationToken);
-            return NotificationCommandResult.Ok("Device muted: " + state.Device.Name, DeviceData(state));
+            return NotificationCommandResult.Ok("Device muted: " + state.Device.Name, DeviceData(state), NotificationCommand.Mute);
         }
 
         if (TryReadArgument(command, ["unmute", "restore"], out var restoreKey))
@@ -88,13 +88,13 @@ public static class NotificationCommandProcessor
             var state = FindDevice(engine, restoreKey);
             if (state is null)
             {
-                return NotificationCommandResult.Failed("Device not found: " + restoreKey);
+                return NotificationCommandResult.Failed("Device not found: " + restoreKey, NotificationCommand.Unmute);
             }
 
             EnableChecksIfAllDisabled(state);
             await engine.SetMaintenanceAsync(state, TimeSpan.Zero, actor, cancellationToken);
             await engine.SetMutedAsync(state, false, actor, cancellationToken);
-            return NotificationCommandResult.Ok("Device returned to work: " + state.Device.Name, DeviceData(state));
+            return NotificationCommandResult.Ok("Device returned to work: " + state.Device.Name, DeviceData(state), NotificationCommand.Unmute);
         }
 
         if (TryReadMaintenance(command, out var maintenanceKey, out var duration))
@@ -102,14 +102,14 @@ public static class NotificationCommandProcessor
             var state = FindDevice(engine, maintenanceKey);
             if (state is null)
             {
-                return NotificationCommandResult.Failed("Device not found: " + maintenanceKey);
+                return NotificationCommandResult.Failed("Device not found: " + maintenanceKey, NotificationCommand.Maintenance);
             }
 
             await engine.SetMaintenanceAsync(state, duration, actor, cancellationToken);
             var durationText = duration is null
                 ? "without time limit"
                 : duration.Value <= TimeSpan.Zero ? "disabled" : $"{duration.Value.TotalMinutes:0} min";
-            return NotificationCommandResult.Ok("Maintenance " + durationText + ": " + state.Device.Name, DeviceData(state));
+            return NotificationCommandResult.Ok("Maintenance " + durationText + ": " + state.Device.Name, DeviceData(state), NotificationCommand.Maintenance);
         }
 
         return NotificationCommandResult.Failed(HelpText());
@@ -125,7 +125,7 @@ public static class NotificationCommandProcessor
 
         if (command.StartsWith("renvetra:", StringComparison.OrdinalIgnoreCase))
         {
-            command = command[5..];
+            command = command["renvetra:".Length..];
         }
 
         var botMarker = command.IndexOf('@');
@@ -136,6 +136,13 @@ public static class NotificationCommandProcessor
         }
 
         return command.Trim();
+    }
+
+    public static string ReadInlineArgument(string text)
+    {
+        var command = NormalizeCommand(text);
+        var separator = command.IndexOfAny(CommandSeparators);
+        return separator < 0 ? "" : command[separator..].TrimStart(CommandSeparators).Trim();
     }
 
     private static string BuildActor(NotificationCommandRequest request)
