@@ -71,5 +71,9 @@ public sealed class ConfigPackageServiceTests
         Assert.Contains("Устройство: Камера входа", diff.Added);
         Assert.Contains("Устройство: Внешний интернет", diff.Removed);
         Assert.Contains("Основной роутер: host 192.168.1.1 -> 192.168.1.254", diff.Changed);
+        Assert.Equal(
+            ["+ Устройство: Камера входа", "- Устройство: Внешний интернет", "* Основной роутер: host 192.168.1.1 -> 192.168.1.254"],
+            diff.ToDisplayText().Split(Environment.NewLine));
+        Assert.Equal("Изменений нет.", ConfigPackageService.Diff(before, ConfigPackageService.Clone(before)).ToDisplayText());
     }
 }

@@ -11,7 +11,6 @@ using System.Windows.Input;
 using TelsaRel.App.Infrastructure;
 using TelsaRel.App.Models;
 using TelsaRel.App.Monitoring;
-using TelsaRel.App.Networking;
 using TelsaRel.App.Services;
 using TelsaRel.App.ViewModels;
 using Ellipse = System.Windows.Shapes.Ellipse;
@@ -406,17 +405,18 @@ public partial class MainWindow : Window
         var selected = StatsGrid.SelectedItem as DeviceRuntimeState ?? _devices.FirstOrDefault();
         LatencyChartCanvas.Children.Clear();
         var width = Math.Max(520, LatencyChartCanvas.ActualWidth > 0 ? LatencyChartCanvas.ActualWidth : 620);
+        var chart = new ChartLayout { owner = this, width = width };
 
         if (selected == null)
         {
             LatencyChartTitle.Text = "График задержки";
-            AddCanvasText("Выберите устройство, чтобы увидеть задержку.", 20, 34, 13);
+            AddChartLabel("Выберите устройство, чтобы увидеть задержку.", 20, 34, 13, ref chart);
             return;
         }
 
         var period = GetLatencyChartPeriod();
         LatencyChartTitle.Text = $"Задержка: {selected.Name} · {period.Label}";
-        var points = (await _storage.LoadLatencySeriesAsync(selected.Id, period.FromUtc, 800)).Where(point => point.ResponseMs.HasValue).ToList();
+        var points = (await _storage.LoadLatencySeriesAsync(selected.Id, period.From, 800)).Where(point => point.ResponseMs.HasValue).ToList();
         var height = Math.Max(78, LatencyChartCanvas.ActualHeight > 0 ? LatencyChartCanvas.ActualHeight : 82);
         const double left = 44;
         const double right = 16;
@@ -426,12 +426,12 @@ public partial class MainWindow : Window
         var plotHeight = height - top - bottom;
         LatencyChartCanvas.Width = width;
 
-        AddCanvasLine(left, top, left, top + plotHeight, System.Windows.Media.Brushes.LightGray, 1);
-        AddCanvasLine(left, top + plotHeight, left + plotWidth, top + plotHeight, System.Windows.Media.Brushes.LightGray, 1);
+        AddChartLine(left, top, left, top + plotHeight, System.Windows.Media.Brushes.LightGray, 1, ref chart);
+        AddChartLine(left, top + plotHeight, left + plotWidth, top + plotHeight, System.Windows.Media.Brushes.LightGray, 1, ref chart);
 
         if (points.Count < 2)
         {
-            AddCanvasText("Данных по задержке за выбранный период пока нет.", 54, 32, 13);
+            AddChartLabel("Данных по задержке за выбранный период пока нет.", 54, 32, 13, ref chart);
             return;
         }
 
@@ -444,8 +444,8 @@ public partial class MainWindow : Window
         LatencyChartCanvas.Children.Add(maxLabel);
         Canvas.SetLeft(maxLabel, 0);
         Canvas.SetTop(maxLabel, top - 3);
-        AddCanvasText(minTime.ToLocalTime().ToString("dd.MM HH:mm"), left, top + plotHeight + 5, 10);
-        AddCanvasText(maxTime.ToLocalTime().ToString("dd.MM HH:mm"), Math.Max(left + 120, left + plotWidth - 88), top + plotHeight + 5, 10);
+        AddChartLabel(minTime.ToLocalTime().ToString("dd.MM HH:mm"), left, top + plotHeight + 5, 10, ref chart);
+        AddChartLabel(maxTime.ToLocalTime().ToString("dd.MM HH:mm"), Math.Max(left + 120, left + plotWidth - 88), top + plotHeight + 5, 10, ref chart);
 
         var polyline = new System.Windows.Shapes.Polyline
         {

@@ -13,7 +13,6 @@ using TelsaRel.App.Infrastructure;
 using TelsaRel.App.Models;
 using TelsaRel.App.Monitoring;
 using TelsaRel.App.Services;
-using TelsaRel.App.Updates;
 using TelsaRel.App.ViewModels;
 using TelsaRel.App.Windows;
 using WinForms = System.Windows.Forms;
@@ -144,7 +143,7 @@ public partial class MainWindow : Window
             Host = discovered.IpAddress,
             Location = "Найдено Discovery",
             Description = description,
-            Criticality = normalizedType is "Роутер" or "Сервер Windows" ? Criticality.High : Criticality.Medium,
+            Criticality = normalizedType is "Роутер" or "Сервер Windows" ? Criticality.High : Criticality.Normal,
             DependsOn = suggestedParents,
             Checks = BuildRecommendedDiscoveryChecks(discovered, normalizedType),
             Runbook = new RunbookConfig
@@ -350,7 +349,7 @@ public partial class MainWindow : Window
         CriticalCountText.Text = _devices.Count(device => device.Status == DeviceStatus.Critical).ToString();
         OfflineCountText.Text = _devices.Count(device => device.Status == DeviceStatus.Offline).ToString();
         SuppressedCountText.Text = _devices.Count(device => device.Status == DeviceStatus.Suppressed).ToString();
-        IncidentCountText.Text = _incidents.Count(incident => incident.Incident.State is IncidentState.New or IncidentState.Todo).ToString();
+        IncidentCountText.Text = _incidents.Count(incident => incident.Incident.State is IncidentState.Active or IncidentState.Acknowledged).ToString();
         UpdateIncidentFiltersUi();
         ApplyBrandingUi();
         _serviceMode = _licenseState.IsValid && WindowsServiceState.IsMonitorServiceRunning();

@@ -161,7 +161,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var alarms = _incidents.Count(incident => incident.Incident.State is IncidentState.Open or IncidentState.Acknowledged);
+        var alarms = _incidents.Count(incident => incident.Incident.State is IncidentState.Active or IncidentState.Acknowledged);
         var warnings = _devices.Count(device => device.Status == DeviceStatus.Warning);
         var critical = _devices.Count(device => device.Status is DeviceStatus.Critical or DeviceStatus.Offline);
         var maintenance = _devices.Count(device => device.Status == DeviceStatus.Maintenance);

@@ -17,7 +17,6 @@ using System.Windows.Threading;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using NSec.Cryptography;
-using TelsaRel.App.Controls;
 using TelsaRel.Licensing;
 using Path = System.IO.Path;
 using WinForms = System.Windows.Forms;

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using EventLogEntry = TelsaRel.App.Models.EventLogEntry;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -676,6 +677,6 @@ public partial class MainWindow : Window
             return;
         }
 
-        await SaveConfigAndRebuildAsync("Конфигурация изменена");
+        await SaveAndApplyConfigAsync(true, "Конфигурация изменена");
     }
 }

@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using EventLogEntry = TelsaRel.App.Models.EventLogEntry;
 using System.Net.NetworkInformation;
 using System.Net.WebSockets;
 using System.Text.Json;
@@ -9,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Microsoft.Win32;
-using TelsaRel.App.Delivery;
 using TelsaRel.App.Infrastructure;
 using TelsaRel.App.Models;
 using TelsaRel.App.Services;
@@ -214,15 +214,16 @@ public partial class MainWindow
         }
         var query = DeviceSearchBox?.Text?.Trim() ?? "";
         if (string.IsNullOrWhiteSpace(query)) return true;
+        var filter = new SearchFilter { query = query };
         return
-            ContainsQuery(state.Name, query) ||
-            ContainsQuery(state.Group, query) ||
-            ContainsQuery(state.Type, query) ||
-            ContainsQuery(state.Host, query) ||
-            ContainsQuery(state.Location, query) ||
-            ContainsQuery(state.StatusText, query) ||
-            ContainsQuery(state.StatusMessage, query) ||
-            ContainsQuery(state.DependencyMessage, query);
+            ContainsQuery(state.Name, ref filter) ||
+            ContainsQuery(state.Group, ref filter) ||
+            ContainsQuery(state.Type, ref filter) ||
+            ContainsQuery(state.Host, ref filter) ||
+            ContainsQuery(state.Location, ref filter) ||
+            ContainsQuery(state.StatusText, ref filter) ||
+            ContainsQuery(state.StatusMessage, ref filter) ||
+            ContainsQuery(state.DependencyMessage, ref filter);
     }
 
     private void MonitoringGroupFilter_Changed(object sender, SelectionChangedEventArgs e)

@@ -23,7 +23,6 @@ using WpfProgressBar = System.Windows.Controls.ProgressBar;
 using TelsaRel.App.Infrastructure;
 using TelsaRel.App.Models;
 using TelsaRel.App.Monitoring;
-using TelsaRel.App.Persistence;
 using TelsaRel.App.Services;
 using TelsaRel.App.ViewModels;
 using TelsaRel.Licensing;

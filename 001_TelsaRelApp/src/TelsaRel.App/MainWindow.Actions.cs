@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using EventLogEntry = TelsaRel.App.Models.EventLogEntry;
 using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
@@ -15,7 +16,6 @@ using TelsaRel.App.Models;
 using TelsaRel.App.Monitoring;
 using TelsaRel.App.Services;
 using TelsaRel.App.ViewModels;
-using TelsaRel.App.ControlCenter;
 using Forms = System.Windows.Forms;
 
 namespace TelsaRel.App;

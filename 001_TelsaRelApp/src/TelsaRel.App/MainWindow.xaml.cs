@@ -22,6 +22,7 @@ using TelsaRel.App.Models;
 using TelsaRel.App.Monitoring;
 using TelsaRel.App.Services;
 using TelsaRel.App.ViewModels;
+using TelsaRel.Licensing;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
 using CheckBox = System.Windows.Controls.CheckBox;

@@ -19,6 +19,7 @@ public static class AppPaths
     public static string TelegramOffsetPath => Path.Combine(DataDirectory, "telegram-offset.txt");
     public static string BrandingDirectory => Path.Combine(DataDirectory, "Branding");
     public static string BackupsDirectory => Path.Combine(DataDirectory, "Backups");
+    public static string LogsDirectory => Path.Combine(DataDirectory, "Logs");
 
     public static void Ensure()
     {

@@ -32,4 +32,10 @@ public sealed class ConfigDiffResult
     public List<string> Added { get; } = [];
     public List<string> Removed { get; } = [];
     public List<string> Changed { get; } = [];
+
+    public string ToDisplayText() =>
+        Added.Count + Removed.Count + Changed.Count == 0
+            ? "Изменений нет."
+            : string.Join(Environment.NewLine,
+                Added.Select(item => "+ " + item).Concat(Removed.Select(item => "- " + item)).Concat(Changed.Select(item => "* " + item)));
 }

@@ -46,6 +46,7 @@ public sealed class EventLogEntry
 {
     public DateTimeOffset TimestampUtc { get; set; }
     public EventLevel Level { get; set; }
+    public string DeviceId { get; set; } = "";
     public string DeviceName { get; set; } = "";
     public string Message { get; set; } = "";
     public string Details { get; set; } = "";

@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Data;
 using System.Windows.Media;
 using Controls = System.Windows.Controls;
 using Primitives = System.Windows.Controls.Primitives;
@@ -244,12 +245,17 @@ public partial class MainWindow : Window
             "Мониторинг", "Поиск устройств", "Шаблоны", "Сеть", "Карта клуба", "Инциденты",
             "События", "Статистика", "Уведомления", "Лицензия", "Настройки"
         ];
+        string[] tabNames =
+        [
+            "MonitoringTab", "DiscoveryTab", "DeviceTemplatesTab", "NetworkTreeTab", "ClubMapTab", "IncidentsTab",
+            "EventsTab", "StatsTab", "NotificationsTab", "LicenseTab", "SettingsTab"
+        ];
         for (var index = 0; index < navigationItems.Length; index++)
         {
             var navigationButton = new Primitives.ToggleButton
             {
                 Content = navigationItems[index],
-                Tag = index.ToString(),
+                Tag = tabNames[index],
                 Margin = new Thickness(0, 0, 0, 4),
                 Padding = new Thickness(10, 6, 10, 6),
                 HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left
@@ -306,7 +312,8 @@ public partial class MainWindow : Window
         MonitoringGroupFilterBox.SelectionChanged += MonitoringGroupFilter_Changed;
         DeviceSearchBox = new Controls.TextBox { MinWidth = 320, Margin = new Thickness(0, 0, 6, 6) };
         DeviceSearchBox.TextChanged += DeviceSearchBox_TextChanged;
-        DevicesGrid = new Controls.DataGrid();
+        DevicesGrid = CreateTextGrid(("Устройство", "Name"), ("Группа", "Group"), ("Тип", "Type"), ("Адрес", "Host"),
+            ("Статус", "StatusText"), ("Сообщение", "StatusMessage"), ("Отклик", "LastResponseText"), ("Проверено", "LastCheckedText"));
         DevicesGrid.SelectionChanged += DevicesGrid_SelectionChanged;
         MonitoringFooterUpdatedText = new Controls.TextBlock { Margin = new Thickness(0, 0, 16, 0) };
         MonitoringFooterAutoText = new Controls.TextBlock { Margin = new Thickness(0, 0, 16, 0) };
@@ -329,7 +336,8 @@ public partial class MainWindow : Window
         CancelDiscoveryButton = CreateButton("Отмена", CancelDiscovery_Click);
         var refreshDiscoveryButton = CreateButton("Обновить", RefreshDiscovery_Click);
         DiscoveryAutoScanBox = CreateCheckBox("Автоскан");
-        DiscoveryScheduleBox = new Controls.ComboBox { MinWidth = 160, Margin = new Thickness(0, 0, 6, 6) };
+        DiscoveryScheduleBox = CreateChoiceBox(("Только вручную", "ManualOnly"), ("Каждые 15 минут", "Every15Minutes"),
+            ("Каждые 30 минут", "Every30Minutes"), ("Каждый час", "Hourly"), ("Раз в день", "Daily"), ("Ежедневно в указанное время", "DailyAtTime"));
         DiscoveryDailyTimeBox = new Controls.TextBox { MinWidth = 80, Margin = new Thickness(0, 0, 6, 6) };
         DiscoveryStartupScanBox = CreateCheckBox("При запуске");
         DiscoveryNetworkChangeScanBox = CreateCheckBox("При смене сети");
@@ -339,11 +347,19 @@ public partial class MainWindow : Window
         DiscoverySummaryText = new Controls.TextBlock();
         DiscoveryProgressBar = new Controls.ProgressBar { Height = 6, Margin = new Thickness(0, 4, 0, 4) };
         DiscoveryStatusText = new Controls.TextBlock { Margin = new Thickness(0, 0, 0, 8) };
-        DiscoveryFilterBox = new Controls.ComboBox { MinWidth = 180, Margin = new Thickness(0, 0, 6, 6) };
+        DiscoveryFilterBox = CreateChoiceBox(["Все", "Новые", "Известные", "Изменились", "Уже добавлены", "Игнорируются", "Пропали",
+            "Неизвестные", "Роутеры", "Серверы", "Камеры", "Только с web-интерфейсом", "Только с RDP"]);
         DiscoveryFilterBox.SelectionChanged += DiscoveryFilter_Changed;
         DiscoverySearchBox = new Controls.TextBox { MinWidth = 320, Margin = new Thickness(0, 0, 6, 6) };
         DiscoverySearchBox.TextChanged += DiscoverySearchBox_TextChanged;
-        DiscoveryResultsGrid = new Controls.DataGrid();
+        DiscoveryResultsGrid = CreateTextGrid(("IP", "IpAddress"), ("MAC", "MacAddress"), ("Имя", "Hostname"), ("Производитель", "Vendor"),
+            ("Тип", "PredictedType"), ("Порты", "OpenPortsText"), ("В мониторинге", "MonitoringStatusText"), ("Виден", "LastSeenText"));
+        DiscoveryResultsGrid.Columns.Add(CreateRowActionsColumn(
+            ("PrimaryActionText", DiscoveryAdd_Click),
+            ("=Запомнить", DiscoveryRemember_Click),
+            ("IgnoreActionText", DiscoveryIgnore_Click),
+            ("=Напомнить позже", DiscoveryRemindLater_Click),
+            ("=Подробнее", DiscoveryDetails_Click)));
         DiscoveryEmptyStateTitle = new Controls.TextBlock { FontWeight = FontWeights.Bold };
         DiscoveryEmptyStateText = new Controls.TextBlock { TextWrapping = TextWrapping.Wrap };
         DiscoveryEmptyStatePanel = new Controls.Border
@@ -363,18 +379,14 @@ public partial class MainWindow : Window
                     CreateColumn(DiscoveryLastScanText, DiscoverySummaryText, DiscoveryProgressBar, DiscoveryStatusText),
                     CreateRow(DiscoveryFilterBox, DiscoverySearchBox, CreateButton("×", ClearDiscoverySearch_Click))
                 ],
-                CreateOverlay(DiscoveryResultsGrid, DiscoveryEmptyStatePanel),
-                CreateRow(
-                    CreateButton("Добавить", DiscoveryAdd_Click),
-                    CreateButton("Запомнить", DiscoveryRemember_Click),
-                    CreateButton("Напомнить позже", DiscoveryRemindLater_Click)))
+                CreateOverlay(DiscoveryResultsGrid, DiscoveryEmptyStatePanel))
         };
         MainTabs.Items.Add(DiscoveryTab);
 
         // Device templates
-        DeviceTemplateCards = new Controls.ListBox { MaxHeight = 200, Margin = new Thickness(0, 0, 0, 8) };
+        DeviceTemplateCards = new Controls.ListBox { MaxHeight = 200, Margin = new Thickness(0, 0, 0, 8), ItemsSource = _deviceTemplates, DisplayMemberPath = "Name" };
         DeviceTemplateCards.SelectionChanged += DeviceTemplateCards_SelectionChanged;
-        DeviceTemplatesGrid = new Controls.DataGrid();
+        DeviceTemplatesGrid = CreateTextGrid(("Шаблон", "Name"), ("Категория", "Category"), ("Описание", "Description"));
         DeviceTemplatesGrid.SelectionChanged += DeviceTemplatesGrid_SelectionChanged;
         CreateDeviceFromTemplateButton = CreateButton("Создать устройство", CreateDeviceFromTemplate_Click);
         EditTemplateButton = CreateButton("Изменить", EditTemplate_Click);
@@ -396,7 +408,7 @@ public partial class MainWindow : Window
         GroupMaintenance60Button = CreateButton("60 минут", GroupMaintenance60_Click);
         GroupMaintenanceManualButton = CreateButton("Вручную", GroupMaintenanceManual_Click);
         GroupMaintenanceOffButton = CreateButton("Завершить", GroupMaintenanceOff_Click);
-        NetworkTree = new Controls.TreeView();
+        NetworkTree = new Controls.TreeView { ItemTemplate = CreateNetworkTreeTemplate() };
         NetworkTree.SelectedItemChanged += NetworkTree_SelectedItemChanged;
         NetworkTreeEmptyPanel = new Controls.Border
         {
@@ -466,7 +478,8 @@ public partial class MainWindow : Window
         IncidentAcknowledgedFilterButton = CreateFilterButton("Принятые", "acknowledged", IncidentAcknowledgedFilterCount);
         IncidentResolvedFilterCount = new Controls.TextBlock { Margin = new Thickness(6, 0, 0, 0) };
         IncidentResolvedFilterButton = CreateFilterButton("Решённые", "resolved", IncidentResolvedFilterCount);
-        IncidentsGrid = new Controls.DataGrid();
+        IncidentsGrid = CreateTextGrid(("Статус", "StateText"), ("Устройство", "DeviceName"), ("Корневая причина", "RootCauseDeviceName"),
+            ("Затронуто", "AffectedDevicesText"), ("Проблема", "ProblemType"), ("Начало", "StartedText"), ("Длительность", "DurationText"));
         IncidentsGrid.SelectionChanged += IncidentsGrid_SelectionChanged;
         IncidentEmptyStateTitle = new Controls.TextBlock { FontWeight = FontWeights.Bold };
         IncidentEmptyStatePanel = new Controls.Border
@@ -501,15 +514,16 @@ public partial class MainWindow : Window
         MainTabs.Items.Add(IncidentsTab);
 
         // Events
-        EventPeriodFilterBox = new Controls.ComboBox { MinWidth = 140, Margin = new Thickness(0, 0, 6, 6) };
+        EventPeriodFilterBox = CreateChoiceBox(("24 часа", "24h"), ("Сегодня", "Today"), ("Неделя", "Week"), ("Месяц", "Month"));
         EventPeriodFilterBox.SelectionChanged += EventFilter_Changed;
-        EventLevelFilterBox = new Controls.ComboBox { MinWidth = 140, Margin = new Thickness(0, 0, 6, 6) };
+        EventLevelFilterBox = CreateChoiceBox(("Все уровни", "All"), ("Информация", "Info"), ("Предупреждения", "Warning"),
+            ("Критичные", "Critical"), ("Восстановление", "Recovery"), ("Ошибки", "Error"));
         EventLevelFilterBox.SelectionChanged += EventFilter_Changed;
         EventDeviceFilterBox = new Controls.ComboBox { MinWidth = 180, Margin = new Thickness(0, 0, 6, 6) };
         EventDeviceFilterBox.SelectionChanged += EventFilter_Changed;
         EventSearchBox = new Controls.TextBox { MinWidth = 280, Margin = new Thickness(0, 0, 6, 6) };
         EventSearchBox.TextChanged += EventSearchBox_TextChanged;
-        EventsGrid = new Controls.DataGrid();
+        EventsGrid = CreateTextGrid(("Время", "TimestampText"), ("Уровень", "Level"), ("Устройство", "DeviceName"), ("Событие", "Message"), ("Детали", "Details"));
         EventsTab = new Controls.TabItem
         {
             Header = "События",
@@ -529,9 +543,10 @@ public partial class MainWindow : Window
         StatsFailures24Text = new Controls.TextBlock { FontWeight = FontWeights.Bold };
         StatsAverageLatencyText = new Controls.TextBlock { FontWeight = FontWeights.Bold };
         StatsWorstDeviceText = new Controls.TextBlock { FontWeight = FontWeights.Bold };
-        LatencyPeriodBox = new Controls.ComboBox { MinWidth = 140, Margin = new Thickness(0, 0, 6, 6) };
+        LatencyPeriodBox = CreateChoiceBox(("24 часа", "24h"), ("Неделя", "Week"), ("Месяц", "Month"));
         LatencyPeriodBox.SelectionChanged += LatencyPeriodBox_SelectionChanged;
-        StatsGrid = new Controls.DataGrid();
+        StatsGrid = CreateTextGrid(("Устройство", "Name"), ("Группа", "Group"), ("Статус", "StatusText"), ("Проверок", "TotalSamples"),
+            ("Успешно", "SuccessSamples"), ("Uptime 24ч", "UptimePercent"), ("Последнее сообщение", "StatusMessage"));
         StatsGrid.SelectionChanged += StatsGrid_SelectionChanged;
         LatencyChartTitle = new Controls.TextBlock { FontWeight = FontWeights.Bold, Margin = new Thickness(0, 8, 0, 4) };
         LatencyChartCanvas = new Controls.Canvas { Height = 200 };
@@ -567,16 +582,20 @@ public partial class MainWindow : Window
         TestWebhookButton.Tag = "webhook";
         TestMaxButton = CreateButton("Тест Max", TestNotification_Click);
         TestMaxButton.Tag = "max";
-        NotificationDeliveriesGrid = new Controls.DataGrid();
+        NotificationDeliveriesGrid = CreateTextGrid(("Время", "TimestampUtc"), ("Канал", "Channel"), ("Событие", "EventType"),
+            ("Адресат", "Target"), ("Результат", "Result"), ("Сообщение / ошибка", "Message"));
         NotificationsTab = new Controls.TabItem
         {
             Header = "Уведомления",
             Content = CreatePage(
                 [
-                    CreateRow(TestTelegramButton, TestDiscordButton, TestEmailButton, TestWebhookButton, TestMaxButton,
-                        CreateButton("Обновить", RefreshNotificationDeliveries_Click))
+                    new Controls.Border
+                    {
+                        Child = CreateRow(TestTelegramButton, TestDiscordButton, TestEmailButton, TestWebhookButton, TestMaxButton,
+                            CreateButton("Обновить", RefreshNotificationDeliveries_Click))
+                    }
                 ],
-                NotificationDeliveriesGrid)
+                CreateOverlay(NotificationDeliveriesGrid))
         };
         MainTabs.Items.Add(NotificationsTab);
 
@@ -716,6 +735,15 @@ public partial class MainWindow : Window
         };
         MainTabs.Items.Add(SettingsTab);
 
+        // Tab names: the sidebar and the links in the screens find tabs by them
+        NameScope.SetNameScope(this, new NameScope());
+        for (var index = 0; index < tabNames.Length; index++)
+        {
+            var tab = (Controls.TabItem)MainTabs.Items[index];
+            tab.Name = tabNames[index];
+            RegisterName(tab.Name, tab);
+        }
+
         // Layout
         var content = new Controls.DockPanel { Margin = new Thickness(0, 0, 12, 12) };
         Controls.DockPanel.SetDock(KpiSummaryPanel, Controls.Dock.Top);
@@ -763,6 +791,75 @@ public partial class MainWindow : Window
         var item = new Controls.MenuItem { Header = header };
         item.Click += handler;
         return item;
+    }
+
+    private Controls.ComboBox CreateChoiceBox(params (string Label, string Value)[] items)
+    {
+        var comboBox = CreateSettingsComboBox(items);
+        comboBox.MinWidth = 160;
+        comboBox.Margin = new Thickness(0, 0, 6, 6);
+        comboBox.SelectedIndex = 0;
+        return comboBox;
+    }
+
+    private Controls.ComboBox CreateChoiceBox(string[] labels) =>
+        CreateChoiceBox(labels.Select(label => (label, label)).ToArray());
+
+    private static Controls.DataGrid CreateTextGrid(params (string Header, string Path)[] columns)
+    {
+        var grid = new Controls.DataGrid
+        {
+            AutoGenerateColumns = false,
+            IsReadOnly = true,
+            CanUserAddRows = false,
+            SelectionMode = Controls.DataGridSelectionMode.Single
+        };
+        foreach (var (header, path) in columns)
+        {
+            grid.Columns.Add(new Controls.DataGridTextColumn { Header = header, Binding = new Binding(path) { Mode = BindingMode.OneWay } });
+        }
+
+        return grid;
+    }
+
+    /// <summary>Buttons in each row whose Tag is the row's item; a label starting with "=" is literal, otherwise it is a property path.</summary>
+    private static Controls.DataGridTemplateColumn CreateRowActionsColumn(params (string Label, RoutedEventHandler Click)[] actions)
+    {
+        var panel = new FrameworkElementFactory(typeof(Controls.StackPanel));
+        panel.SetValue(Controls.StackPanel.OrientationProperty, Controls.Orientation.Horizontal);
+        foreach (var (label, click) in actions)
+        {
+            var button = new FrameworkElementFactory(typeof(Controls.Button));
+            if (label.StartsWith('='))
+            {
+                button.SetValue(Controls.ContentControl.ContentProperty, label[1..]);
+            }
+            else
+            {
+                button.SetBinding(Controls.ContentControl.ContentProperty, new Binding(label));
+            }
+
+            button.SetBinding(FrameworkElement.TagProperty, new Binding());
+            button.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 4, 0));
+            button.AddHandler(Primitives.ButtonBase.ClickEvent, click);
+            panel.AppendChild(button);
+        }
+
+        return new Controls.DataGridTemplateColumn { Header = "Действия", CellTemplate = new DataTemplate { VisualTree = panel } };
+    }
+
+    private static HierarchicalDataTemplate CreateNetworkTreeTemplate()
+    {
+        var row = new FrameworkElementFactory(typeof(Controls.StackPanel));
+        row.SetValue(Controls.StackPanel.OrientationProperty, Controls.Orientation.Horizontal);
+        var name = new FrameworkElementFactory(typeof(Controls.TextBlock));
+        name.SetBinding(Controls.TextBlock.TextProperty, new Binding("State.Name"));
+        name.SetValue(Controls.TextBlock.FontWeightProperty, FontWeights.SemiBold);
+        var status = new FrameworkElementFactory(typeof(Controls.TextBlock));
+        status.SetBinding(Controls.TextBlock.TextProperty, new Binding("State.StatusText") { StringFormat = " · {0}" });
+        row.AppendChild(name);
+        row.AppendChild(status);
+        return new HierarchicalDataTemplate { ItemsSource = new Binding("Children"), VisualTree = row };
     }
 
     private static Controls.CheckBox CreateCheckBox(string content)

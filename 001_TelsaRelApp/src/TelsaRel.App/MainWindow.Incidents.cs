@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Win32Dialogs = Microsoft.Win32;
-using TelsaRel.App.Dialogs;
 using TelsaRel.App.Infrastructure;
 using TelsaRel.App.Models;
 using TelsaRel.App.Services;
@@ -39,12 +38,12 @@ public partial class MainWindow
         return _incidentFilter switch
         {
             "Critical" => incident.Incident.State != IncidentState.Resolved &&
-                          (incident.Incident.Severity == Criticality.Critical || incident.Incident.Status is DeviceStatus.Failure or DeviceStatus.Unreachable),
+                          (incident.Incident.Severity == Criticality.Critical || incident.Incident.Status is DeviceStatus.Critical or DeviceStatus.Offline),
             "Warning" => incident.Incident.State != IncidentState.Resolved &&
                          (incident.Incident.Severity == Criticality.High || incident.Incident.Status == DeviceStatus.Warning),
             "Acknowledged" => incident.Incident.State == IncidentState.Acknowledged,
             "Resolved" => incident.Incident.State == IncidentState.Resolved,
-            _ => incident.Incident.State is IncidentState.New or IncidentState.Acknowledged
+            _ => incident.Incident.State is IncidentState.Active or IncidentState.Acknowledged
         };
     }
 
@@ -111,10 +110,10 @@ public partial class MainWindow
             return;
         }
 
-        IncidentActiveFilterCount.Text = _incidents.Count(incident => incident.Incident.State is IncidentState.New or IncidentState.Acknowledged).ToString();
+        IncidentActiveFilterCount.Text = _incidents.Count(incident => incident.Incident.State is IncidentState.Active or IncidentState.Acknowledged).ToString();
         IncidentCriticalFilterCount.Text = _incidents.Count(incident =>
             incident.Incident.State != IncidentState.Resolved &&
-            (incident.Incident.Severity == Criticality.Critical || incident.Incident.Status is DeviceStatus.Failure or DeviceStatus.Unreachable)).ToString();
+            (incident.Incident.Severity == Criticality.Critical || incident.Incident.Status is DeviceStatus.Critical or DeviceStatus.Offline)).ToString();
         IncidentWarningFilterCount.Text = _incidents.Count(incident =>
             incident.Incident.State != IncidentState.Resolved &&
             (incident.Incident.Severity == Criticality.High || incident.Incident.Status == DeviceStatus.Warning)).ToString();

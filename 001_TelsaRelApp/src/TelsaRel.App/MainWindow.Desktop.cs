@@ -275,7 +275,7 @@ public partial class MainWindow
             return;
         }
 
-        Dispatcher.BeginInvoke(() => OpenNotificationSettingsEditor(channel));
+        Dispatcher.BeginInvoke(() => FocusChannelToggle(channel));
     }
 
     private void ConfigureNotificationDeliveryGridColumns()
@@ -407,11 +407,12 @@ public partial class MainWindow
         {
             PrepareConfigRevision(comment);
         }
-        await ConfigFileService.SaveAsync(_config);
-        await _storage.SaveConfigAsync(_config);
+        ConfigFileService.Normalize(_config);
         var package = ConfigPackageService.CreatePackage(_config, CurrentActor, comment, false);
+        _config.App.ConfigChecksum = package.Checksum;
+        await _storage.SaveConfigAsync(_config);
         await _storage.SaveConfigVersionAsync(package);
-        RebuildMonitoringEngine();
+        await RebuildEngineAsync(_licenseState.IsValid && !_serviceMode && (_engine?.IsRunning ?? true));
     }
 
     private async Task EnsureConfigVersionHistoryAsync()
@@ -481,7 +482,7 @@ public partial class MainWindow
 
             if (result.AssignedPackage is not null)
             {
-                await ApplyAssignedConfigPackageAsync(result.AssignedPackage);
+                await ApplyCloudConfigPackageAsync(result.AssignedPackage);
             }
             else
             {

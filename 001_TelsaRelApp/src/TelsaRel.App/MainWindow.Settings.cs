@@ -311,7 +311,7 @@ public partial class MainWindow
             var backupPath = BackupService.CreateBackup("before_import");
             ConfigPackageService.MergeMissingProtectedSecrets(importedPackage.Config, _config);
             _config = importedPackage.Config;
-            await SaveConfigAndRebuildAsync("Импорт конфигурации", createRevision: true);
+            await SaveConfigAndRebuildAsync("Импорт конфигурации", bumpRevision: true);
             await _storage.AddEventAsync(new EventLogEntry
             {
                 Level = EventLevel.Info,
@@ -360,7 +360,7 @@ public partial class MainWindow
         }
 
         _config.Devices = devices;
-        await SaveConfigAndRebuildAsync("Конфигурация изменена", createRevision: true);
+        await SaveConfigAndRebuildAsync("Конфигурация изменена", bumpRevision: true);
         MessageBox.Show(this, $"Imported devices: {devices.Count}", "RENVETRA NetWatch", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
@@ -411,7 +411,7 @@ public partial class MainWindow
         try
         {
             ConfigFileService.Normalize(_config);
-            await ConfigPackageService.ExportAsync(_config, dialog.FileName, CurrentActor, "Manual export", includeSecrets: false);
+            await ConfigPackageService.ExportAsync(_config, dialog.FileName, CurrentActor, "Manual export", includeProtectedSecrets: false);
             MessageBox.Show(this, "Конфигурация экспортирована без паролей и токенов.", "RENVETRA NetWatch", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception exception)
@@ -510,7 +510,7 @@ public partial class MainWindow
         var backupPath = BackupService.CreateBackup("before_rollback");
         ConfigPackageService.MergeMissingProtectedSecrets(target.Config, _config);
         _config = target.Config;
-        await SaveConfigAndRebuildAsync($"Откат к ревизии {target.RevisionNumber}", createRevision: true);
+        await SaveConfigAndRebuildAsync($"Откат к ревизии {target.RevisionNumber}", bumpRevision: true);
         await _storage.AddEventAsync(new EventLogEntry
         {
             Level = EventLevel.Info,
