@@ -266,6 +266,7 @@ public partial class MainWindow
         _licenseOfflineGraceText!.Text = FormatLocal(settings.LicenseGraceUntilUtc);
         _licenseVersionText!.Text = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "1.0.0";
 
+        RefreshWebPanelServer();
         UpdateTechnicalUi();
 
         static string FormatLocal(DateTimeOffset? value) => value is null ? "нет данных" : value.Value.ToLocalTime().ToString("dd.MM.yyyy HH:mm");
@@ -356,7 +357,9 @@ public partial class MainWindow
 
         _webPanel ??= new WebPanelServer(_storage, () => _config)
         {
-            CommandHandler = (request, cancellationToken) => NotificationCommandProcessor.ExecuteAsync(request, _engine, _storage, cancellationToken)
+            CommandHandler = (request, cancellationToken) => _engine is null
+                ? Task.FromResult(NotificationCommandResult.Failed("Мониторинг ещё не запущен."))
+                : NotificationCommandProcessor.ExecuteAsync(request, _engine, _storage, cancellationToken)
         };
         try
         {
