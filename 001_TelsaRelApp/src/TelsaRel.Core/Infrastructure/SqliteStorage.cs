@@ -167,6 +167,33 @@ public sealed class SqliteStorage(string databasePath)
     public Task<List<DiscoveryScanResult>> LoadRecentDiscoveryScanResultsAsync(int count, CancellationToken cancellationToken = default) =>
         LoadJsonAsync<DiscoveryScanResult>("SELECT data FROM discovery_scans ORDER BY completed_at DESC LIMIT $count", cancellationToken, ("$count", count));
 
+    /// <summary>Stores a finished scan, its devices and then its result, in one transaction.</summary>
+    public async Task SaveDiscoveryScanAsync(DiscoveryScanResult result, IEnumerable<DiscoveredDevice> devices, CancellationToken cancellationToken = default)
+    {
+        await using var connection = await OpenAsync(cancellationToken);
+        await using var transaction = connection.BeginTransaction();
+        foreach (var device in devices)
+        {
+            await using var command = CreateCommand(
+                connection,
+                "INSERT OR REPLACE INTO discovered_devices (id, scan_id, data) VALUES ($id, $scanId, $data)",
+                [("$id", device.Id), ("$scanId", result.ScanId), ("$data", Json(device))]);
+            command.Transaction = transaction;
+            await command.ExecuteNonQueryAsync(cancellationToken);
+        }
+
+        await using (var command = CreateCommand(
+            connection,
+            "INSERT OR REPLACE INTO discovery_scans (scan_id, completed_at, data) VALUES ($scanId, $completedAt, $data)",
+            [("$scanId", result.ScanId), ("$completedAt", result.CompletedAtUtc.UtcTicks), ("$data", Json(result))]))
+        {
+            command.Transaction = transaction;
+            await command.ExecuteNonQueryAsync(cancellationToken);
+        }
+
+        await transaction.CommitAsync(cancellationToken);
+    }
+
     public Task<List<DiscoveredDevice>> LoadDiscoveredDevicesAsync(string scanId, CancellationToken cancellationToken = default) =>
         LoadJsonAsync<DiscoveredDevice>("SELECT data FROM discovered_devices WHERE scan_id = $scanId", cancellationToken, ("$scanId", scanId));
 

@@ -85,3 +85,20 @@ public sealed class DiscoveryEvent
     public string Message { get; set; } = "";
     public string Details { get; set; } = "";
 }
+
+public enum DiscoveryRequestOrigin
+{
+    Manual,
+    Startup,
+    NetworkChanged,
+    Scheduled
+}
+
+/// <summary>A scan someone asked for: its profile, who asked, the subnets (CIDR) and how many addresses they hold.</summary>
+public sealed record DiscoveryScanRequest(
+    DiscoveryScanProfile Profile,
+    DiscoveryRequestOrigin Origin,
+    IReadOnlyList<string> Subnets,
+    int EstimatedAddressCount);
+
+public sealed record DiscoveryScanProgress(int ScannedAddressCount, int EstimatedAddressCount, int FoundDeviceCount, string CurrentAddress);
