@@ -101,7 +101,7 @@ public sealed class StorageTests
         Assert.Equal(3, latest.Count);
 
         var series = await storage.LoadLatencySeriesAsync("router", from, maxPoints: 2);
-        Assert.Equal([new LatencyPoint(Now.AddMinutes(-9), 15), new LatencyPoint(Now.AddMinutes(-1), 40)], series);
+        Assert.Equal([new LatencyPoint(Now.AddMinutes(-9), 15, true), new LatencyPoint(Now.AddMinutes(-1), 40, false)], series);
     }
 
     [Fact]

@@ -121,15 +121,15 @@ public sealed class SqliteStorage(string databasePath)
         return rows.ToDictionary(row => row.DeviceId, row => row.Summary);
     }
 
-    /// <summary>The device's response times since <paramref name="fromUtc"/>, averaged over at most <paramref name="maxPoints"/> equal time slices.</summary>
+    /// <summary>The device's response times since <paramref name="fromUtc"/>, averaged over at most <paramref name="maxPoints"/> equal time slices; a slice with a failed sample is not a success.</summary>
     public Task<List<LatencyPoint>> LoadLatencySeriesAsync(string deviceId, DateTimeOffset fromUtc, int maxPoints, CancellationToken cancellationToken = default) =>
         QueryAsync(
             """
-            SELECT MIN(timestamp), AVG(response_ms) FROM check_samples
+            SELECT MIN(timestamp), AVG(response_ms), MIN(success) FROM check_samples
             WHERE device_id = $deviceId AND timestamp >= $from
             GROUP BY (timestamp - $from) / $slice ORDER BY 1
             """,
-            reader => new LatencyPoint(Time(reader.GetInt64(0)), reader.IsDBNull(1) ? null : (long)Math.Round(reader.GetDouble(1))),
+            reader => new LatencyPoint(Time(reader.GetInt64(0)), reader.IsDBNull(1) ? null : (long)Math.Round(reader.GetDouble(1)), reader.GetInt64(2) != 0),
             cancellationToken,
             ("$deviceId", deviceId),
             ("$from", fromUtc.UtcTicks),
@@ -293,6 +293,6 @@ public sealed record UptimeSummary(int TotalSamples, int SuccessSamples)
     public double UptimePercent => TotalSamples == 0 ? 0 : SuccessSamples * 100.0 / TotalSamples;
 }
 
-public sealed record LatencyPoint(DateTimeOffset TimestampUtc, long? ResponseMs);
+public sealed record LatencyPoint(DateTimeOffset TimestampUtc, long? ResponseMs, bool Success);
 
 public sealed record CheckSample(DateTimeOffset TimestampUtc, bool Success, string Status, long? ResponseMs, string Message);
