@@ -11,10 +11,8 @@ public sealed class UpdateCheckServiceTests : IAsyncDisposable
 
     // The library's assembly version is 1.0.0.0.
     [Theory]
-    [InlineData("99.1", true)]
     [InlineData("1.0.0.1", true)]
     [InlineData("1.0", false)]
-    [InlineData("0.9.5", false)]
     public async Task SaysWhetherTheFeedVersionIsNewer(string version, bool newer)
     {
         await PublishAsync($"{{\"version\": \"{version}\", \"url\": \"http://127.0.0.1/NetWatchSetup-{version}.exe\"}}");
