@@ -6,7 +6,6 @@
 // An installation that is unknown, or known with another token, is refused with HTTP 403.
 using System.Collections.Concurrent;
 using System.Net;
-using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 
@@ -27,25 +26,16 @@ public sealed class CloudApiStub : IAsyncDisposable
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
     };
 
-    private readonly HttpListener _listener = new();
     private readonly ConcurrentDictionary<string, string> _clubsByLicence = new();
     private readonly ConcurrentDictionary<string, CloudInstallation> _installations = new();
     private readonly ConcurrentQueue<CloudHeartbeat> _heartbeats = new();
     private readonly ConcurrentQueue<CloudPackage> _packages = new();
     private readonly ConcurrentDictionary<string, string> _assignments = new();
-    private readonly TextWriter? _log;
-    private readonly Task _loop;
+    private readonly LoopbackHttpStub _http;
 
-    private CloudApiStub(string url, TextWriter? log)
-    {
-        Url = url;
-        _log = log;
-        _listener.Prefixes.Add(url);
-        _listener.Start();
-        _loop = ListenAsync();
-    }
+    private CloudApiStub(string url, TextWriter? log) => _http = new LoopbackHttpStub(url, (request, body) => Handle(request, body, log));
 
-    public string Url { get; }
+    public string Url => _http.Url;
     public IReadOnlyDictionary<string, CloudInstallation> Installations => _installations;
     public IReadOnlyList<CloudHeartbeat> Heartbeats => [.. _heartbeats];
     public IReadOnlyList<CloudPackage> Packages => [.. _packages];
@@ -53,36 +43,12 @@ public sealed class CloudApiStub : IAsyncDisposable
     /// <summary>Starts listening on <paramref name="url"/> (a loopback prefix ending in '/'); each call is also written to <paramref name="log"/>.</summary>
     public static CloudApiStub Start(string url, TextWriter? log = null) => new(url, log);
 
-    private async Task ListenAsync()
+    private (int, string) Handle(HttpListenerRequest request, string body, TextWriter? log)
     {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try
-            {
-                context = await _listener.GetContextAsync();
-            }
-            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException or InvalidOperationException)
-            {
-                return;
-            }
-
-            await HandleAsync(context);
-        }
-    }
-
-    private async Task HandleAsync(HttpListenerContext context)
-    {
-        using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
-        var body = await reader.ReadToEndAsync();
-        var path = context.Request.Url?.AbsolutePath.Trim('/') ?? "";
-        var (status, reply) = Answer(context.Request.HttpMethod, path, body);
-        _log?.WriteLine($"{DateTimeOffset.UtcNow:O} {context.Request.HttpMethod} /{path} → {status}: {reply["message"]}");
-
-        context.Response.StatusCode = status;
-        context.Response.ContentType = "application/json; charset=utf-8";
-        await context.Response.OutputStream.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(reply, JsonOptions));
-        context.Response.Close();
+        var path = request.Url?.AbsolutePath.Trim('/') ?? "";
+        var (status, reply) = Answer(request.HttpMethod, path, body);
+        log?.WriteLine($"{DateTimeOffset.UtcNow:O} {request.HttpMethod} /{path} → {status}: {reply["message"]}");
+        return (status, JsonSerializer.Serialize(reply, JsonOptions));
     }
 
     private (int Status, Dictionary<string, object?> Reply) Answer(string method, string path, string body)
@@ -231,10 +197,5 @@ public sealed class CloudApiStub : IAsyncDisposable
         public string SummaryJson { get; set; } = "";
     }
 
-    public async ValueTask DisposeAsync()
-    {
-        _listener.Stop();
-        _listener.Close();
-        await _loop;
-    }
+    public ValueTask DisposeAsync() => _http.DisposeAsync();
 }

@@ -5,7 +5,6 @@
 // TelsaRel.Licensing.LicenseService reads: { "success": false, "message": "..." }.
 using System.Collections.Concurrent;
 using System.Net;
-using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -22,60 +21,26 @@ public sealed class LicenseServerStub : IAsyncDisposable
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
     };
 
-    private readonly HttpListener _listener = new();
     private readonly ConcurrentQueue<LicenseServerRequest> _received = new();
-    private readonly TextWriter? _log;
-    private readonly Task _loop;
+    private readonly LoopbackHttpStub _http;
 
-    private LicenseServerStub(string url, TextWriter? log)
-    {
-        Url = url;
-        _log = log;
-        _listener.Prefixes.Add(url);
-        _listener.Start();
-        _loop = ListenAsync();
-    }
+    private LicenseServerStub(string url, TextWriter? log) => _http = new LoopbackHttpStub(url, (request, body) => Handle(request, body, log));
 
-    public string Url { get; }
+    public string Url => _http.Url;
     public IReadOnlyList<LicenseServerRequest> Received => [.. _received];
 
     /// <summary>Starts listening on <paramref name="url"/> (a loopback prefix ending in '/'); each request is also written to <paramref name="log"/>.</summary>
     public static LicenseServerStub Start(string url, TextWriter? log = null) => new(url, log);
 
-    private async Task ListenAsync()
+    private (int, string) Handle(HttpListenerRequest request, string body, TextWriter? log)
     {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try
-            {
-                context = await _listener.GetContextAsync();
-            }
-            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException or InvalidOperationException)
-            {
-                return;
-            }
-
-            await HandleAsync(context);
-        }
-    }
-
-    private async Task HandleAsync(HttpListenerContext context)
-    {
-        using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
-        var body = await reader.ReadToEndAsync();
-        var path = context.Request.Url?.AbsolutePath.Trim('/') ?? "";
-        var (status, message) = Answer(context.Request.HttpMethod, path, body);
+        var path = request.Url?.AbsolutePath.Trim('/') ?? "";
+        var (status, message) = Answer(request.HttpMethod, path, body);
         var recorded = Regex.Replace(body, "(\"password\"\\s*:\\s*)\"(?:[^\"\\\\]|\\\\.)*\"", "$1\"***\"", RegexOptions.IgnoreCase);
-        var request = new LicenseServerRequest(DateTimeOffset.UtcNow, context.Request.HttpMethod, path, recorded, status, message);
-        _received.Enqueue(request);
-        _log?.WriteLine(JsonSerializer.Serialize(request, JsonOptions));
-
-        var reply = JsonSerializer.SerializeToUtf8Bytes(new { Success = false, Message = message }, JsonOptions);
-        context.Response.StatusCode = status;
-        context.Response.ContentType = "application/json; charset=utf-8";
-        await context.Response.OutputStream.WriteAsync(reply);
-        context.Response.Close();
+        var received = new LicenseServerRequest(DateTimeOffset.UtcNow, request.HttpMethod, path, recorded, status, message);
+        _received.Enqueue(received);
+        log?.WriteLine(JsonSerializer.Serialize(received, JsonOptions));
+        return (status, JsonSerializer.Serialize(new { Success = false, Message = message }, JsonOptions));
     }
 
     // Always a refusal; what it names comes from the request.
@@ -114,10 +79,5 @@ public sealed class LicenseServerStub : IAsyncDisposable
         return element.ValueKind == JsonValueKind.String ? element.GetString()! : "?";
     }
 
-    public async ValueTask DisposeAsync()
-    {
-        _listener.Stop();
-        _listener.Close();
-        await _loop;
-    }
+    public ValueTask DisposeAsync() => _http.DisposeAsync();
 }

@@ -7,7 +7,6 @@
 //   {Url}discord/..., {Url}webhook/..., {Url}max/...   the receivers (any path below them)
 using System.Collections.Concurrent;
 using System.Net;
-using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 
@@ -33,23 +32,19 @@ public sealed class MessagingStub : IAsyncDisposable
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
     };
 
-    private readonly HttpListener _listener = new();
-    private readonly Task _loop;
+    private readonly LoopbackHttpStub _http;
 
     private MessagingStub(string url, int smtpPort, TextWriter? log)
     {
-        Url = url;
         Telegram = new TelegramBotApiStub(log);
         Discord = new ReceiverStub("Discord", "components", log);
         Webhook = new ReceiverStub("Webhook", null, log);
         Max = new ReceiverStub("MAX", "attachments", log);
         Smtp = SmtpStub.Start(smtpPort, log);
-        _listener.Prefixes.Add(url);
-        _listener.Start();
-        _loop = ListenAsync();
+        _http = new LoopbackHttpStub(url, Answer);
     }
 
-    public string Url { get; }
+    public string Url => _http.Url;
     public TelegramBotApiStub Telegram { get; }
     public ReceiverStub Discord { get; }
     public ReceiverStub Webhook { get; }
@@ -64,44 +59,16 @@ public sealed class MessagingStub : IAsyncDisposable
     /// <summary>Starts the HTTP stand-ins on <paramref name="url"/> (a loopback prefix ending in '/') and SMTP on 127.0.0.1:<paramref name="smtpPort"/>.</summary>
     public static MessagingStub Start(string url, int smtpPort, TextWriter? log = null) => new(url, smtpPort, log);
 
-    private async Task ListenAsync()
+    private (int, string) Answer(HttpListenerRequest request, string body)
     {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try
-            {
-                context = await _listener.GetContextAsync();
-            }
-            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException or InvalidOperationException)
-            {
-                return;
-            }
-
-            await HandleAsync(context);
-        }
-    }
-
-    private async Task HandleAsync(HttpListenerContext context)
-    {
-        using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
-        var body = await reader.ReadToEndAsync();
-        var segments = (context.Request.Url?.AbsolutePath ?? "").Trim('/').Split('/');
-        var (status, reply) = (0, "");
         try
         {
-            (status, reply) = Route(context.Request, segments, body);
+            return Route(request, (request.Url?.AbsolutePath ?? "").Trim('/').Split('/'), body);
         }
         catch (JsonException)
         {
-            (status, reply) = (400, JsonSerializer.Serialize(new { ok = false, error = "Тело запроса — не JSON" }, JsonOptions));
+            return (400, JsonSerializer.Serialize(new { ok = false, error = "Тело запроса — не JSON" }, JsonOptions));
         }
-
-        var bytes = Encoding.UTF8.GetBytes(reply);
-        context.Response.StatusCode = status;
-        context.Response.ContentType = "application/json; charset=utf-8";
-        await context.Response.OutputStream.WriteAsync(bytes);
-        context.Response.Close();
     }
 
     private (int Status, string Reply) Route(HttpListenerRequest request, string[] segments, string body) =>
@@ -121,9 +88,7 @@ public sealed class MessagingStub : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        _listener.Stop();
-        _listener.Close();
-        await _loop;
+        await _http.DisposeAsync();
         await Smtp.DisposeAsync();
     }
 }

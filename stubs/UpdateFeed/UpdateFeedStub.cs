@@ -4,7 +4,6 @@
 // back as JSON (404 while nothing is published there). Every request is recorded.
 using System.Collections.Concurrent;
 using System.Net;
-using System.Text;
 
 namespace TelsaRel.Stubs.UpdateFeed;
 
@@ -12,51 +11,22 @@ public sealed record UpdateFeedRequest(DateTimeOffset ReceivedUtc, string Method
 
 public sealed class UpdateFeedStub : IAsyncDisposable
 {
-    private readonly HttpListener _listener = new();
     private readonly ConcurrentDictionary<string, string> _feeds = new();
     private readonly ConcurrentQueue<UpdateFeedRequest> _received = new();
-    private readonly TextWriter? _log;
-    private readonly Task _loop;
+    private readonly LoopbackHttpStub _http;
 
-    private UpdateFeedStub(string url, TextWriter? log)
-    {
-        Url = url;
-        _log = log;
-        _listener.Prefixes.Add(url);
-        _listener.Start();
-        _loop = ListenAsync();
-    }
+    private UpdateFeedStub(string url, TextWriter? log) => _http = new LoopbackHttpStub(url, (request, body) => Answer(request, body, log));
 
-    public string Url { get; }
+    public string Url => _http.Url;
     public IReadOnlyList<UpdateFeedRequest> Received => [.. _received];
 
     /// <summary>Starts listening on <paramref name="url"/> (a loopback prefix ending in '/'); each request is also written to <paramref name="log"/>.</summary>
     public static UpdateFeedStub Start(string url, TextWriter? log = null) => new(url, log);
 
-    private async Task ListenAsync()
+    private (int, string) Answer(HttpListenerRequest request, string body, TextWriter? log)
     {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try
-            {
-                context = await _listener.GetContextAsync();
-            }
-            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException or InvalidOperationException)
-            {
-                return;
-            }
-
-            await HandleAsync(context);
-        }
-    }
-
-    private async Task HandleAsync(HttpListenerContext context)
-    {
-        using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
-        var body = await reader.ReadToEndAsync();
-        var method = context.Request.HttpMethod;
-        var path = context.Request.Url?.AbsolutePath ?? "/";
+        var method = request.HttpMethod;
+        var path = request.Url?.AbsolutePath ?? "/";
         var (status, reply) = method switch
         {
             "POST" or "PUT" => (200, _feeds[path] = body),
@@ -65,18 +35,9 @@ public sealed class UpdateFeedStub : IAsyncDisposable
             _ => (405, $"{{\"message\": \"Метод {method} не поддерживается: GET читает ленту, POST или PUT публикует.\"}}")
         };
         _received.Enqueue(new UpdateFeedRequest(DateTimeOffset.UtcNow, method, path, body, status));
-        _log?.WriteLine($"{DateTimeOffset.Now:HH:mm:ss} {method} {path} -> {status} {body}");
-
-        context.Response.StatusCode = status;
-        context.Response.ContentType = "application/json; charset=utf-8";
-        await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(reply));
-        context.Response.Close();
+        log?.WriteLine($"{DateTimeOffset.Now:HH:mm:ss} {method} {path} -> {status} {body}");
+        return (status, reply);
     }
 
-    public async ValueTask DisposeAsync()
-    {
-        _listener.Stop();
-        _listener.Close();
-        await _loop;
-    }
+    public ValueTask DisposeAsync() => _http.DisposeAsync();
 }
