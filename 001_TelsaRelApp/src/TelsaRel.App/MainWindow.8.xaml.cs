@@ -490,7 +490,7 @@ public partial class MainWindow
         if (_engine == null) return;
         var group = GroupMaintenanceBox.SelectedItem?.ToString();
         if (string.IsNullOrWhiteSpace(group)) return;
-        var states = _engine.DeviceStates.Where(state => state.Group.Equals(group, StringComparison.OrdinalIgnoreCase)).ToList();
+        var states = _engine.DeviceStates.Where(state => (string.IsNullOrWhiteSpace(state.Group) ? "Без группы" : state.Group).Equals(group, StringComparison.OrdinalIgnoreCase)).ToList();
         await SetMaintenanceForStatesAsync(states, duration, $"{CurrentActor}: группа {group}");
     }
 
@@ -500,7 +500,7 @@ public partial class MainWindow
         if (_engine == null) return;
         var group = GroupMaintenanceBox.SelectedItem?.ToString();
         if (string.IsNullOrWhiteSpace(group)) return;
-        var states = _engine.DeviceStates.Where(state => state.Group.Equals(group, StringComparison.OrdinalIgnoreCase)).ToList();
+        var states = _engine.DeviceStates.Where(state => (string.IsNullOrWhiteSpace(state.Group) ? "Без группы" : state.Group).Equals(group, StringComparison.OrdinalIgnoreCase)).ToList();
         await RestoreStatesAsync(states, $"{CurrentActor}: группа {group}");
     }
 

@@ -254,7 +254,11 @@ public partial class MainWindow : Window
         {
             var navigationButton = new Primitives.ToggleButton
             {
-                Content = navigationItems[index],
+                // ApplySidebarCollapsedState hides the TextBlock tagged "NavLabel" and leaves the first letter
+                Content = CreateRow(
+                    new Controls.TextBlock { Text = navigationItems[index][..1], Margin = new Thickness(0, 0, 8, 0) },
+                    new Controls.TextBlock { Text = navigationItems[index], Tag = "NavLabel" }),
+                ToolTip = navigationItems[index],
                 Tag = tabNames[index],
                 Margin = new Thickness(0, 0, 0, 4),
                 Padding = new Thickness(10, 6, 10, 6),
@@ -336,6 +340,7 @@ public partial class MainWindow : Window
         CancelDiscoveryButton = CreateButton("Отмена", CancelDiscovery_Click);
         var refreshDiscoveryButton = CreateButton("Обновить", RefreshDiscovery_Click);
         DiscoveryAutoScanBox = CreateCheckBox("Автоскан");
+        DiscoveryAutoScanBox.Click += (_, _) => RefreshDiscoveryUiState(); // the schedule fields follow the box
         DiscoveryScheduleBox = CreateChoiceBox(("Только вручную", "ManualOnly"), ("Каждые 15 минут", "Every15Minutes"),
             ("Каждые 30 минут", "Every30Minutes"), ("Каждый час", "Hourly"), ("Раз в день", "Daily"), ("Ежедневно в указанное время", "DailyAtTime"));
         DiscoveryDailyTimeBox = new Controls.TextBox { MinWidth = 80, Margin = new Thickness(0, 0, 6, 6) };
@@ -469,15 +474,15 @@ public partial class MainWindow : Window
 
         // Incidents
         IncidentActiveFilterCount = new Controls.TextBlock { Margin = new Thickness(6, 0, 0, 0) };
-        IncidentActiveFilterButton = CreateFilterButton("Активные", "active", IncidentActiveFilterCount);
+        IncidentActiveFilterButton = CreateFilterButton("Активные", "Active", IncidentActiveFilterCount);
         IncidentCriticalFilterCount = new Controls.TextBlock { Margin = new Thickness(6, 0, 0, 0) };
-        IncidentCriticalFilterButton = CreateFilterButton("Критичные", "critical", IncidentCriticalFilterCount);
+        IncidentCriticalFilterButton = CreateFilterButton("Критичные", "Critical", IncidentCriticalFilterCount);
         IncidentWarningFilterCount = new Controls.TextBlock { Margin = new Thickness(6, 0, 0, 0) };
-        IncidentWarningFilterButton = CreateFilterButton("Предупреждения", "warning", IncidentWarningFilterCount);
+        IncidentWarningFilterButton = CreateFilterButton("Предупреждения", "Warning", IncidentWarningFilterCount);
         IncidentAcknowledgedFilterCount = new Controls.TextBlock { Margin = new Thickness(6, 0, 0, 0) };
-        IncidentAcknowledgedFilterButton = CreateFilterButton("Принятые", "acknowledged", IncidentAcknowledgedFilterCount);
+        IncidentAcknowledgedFilterButton = CreateFilterButton("Принятые", "Acknowledged", IncidentAcknowledgedFilterCount);
         IncidentResolvedFilterCount = new Controls.TextBlock { Margin = new Thickness(6, 0, 0, 0) };
-        IncidentResolvedFilterButton = CreateFilterButton("Решённые", "resolved", IncidentResolvedFilterCount);
+        IncidentResolvedFilterButton = CreateFilterButton("Решённые", "Resolved", IncidentResolvedFilterCount);
         IncidentsGrid = CreateTextGrid(("Статус", "StateText"), ("Устройство", "DeviceName"), ("Корневая причина", "RootCauseDeviceName"),
             ("Затронуто", "AffectedDevicesText"), ("Проблема", "ProblemType"), ("Начало", "StartedText"), ("Длительность", "DurationText"));
         IncidentsGrid.SelectionChanged += IncidentsGrid_SelectionChanged;
