@@ -50,7 +50,7 @@ public sealed class MonitoringEngineTests : IDisposable
         Assert.NotNull(alert.Incident.RestoredAtUtc);
         Assert.Empty(router.ActiveIncidentId);
         Assert.Empty(await _storage.LoadActiveIncidentsAsync());
-        Assert.Contains(_events, entry => entry.Level == EventLevel.Recovery && entry.DeviceName == router.Name);
+        Assert.Contains(_events, entry => entry.Level == EventLevel.Recovery && entry.DeviceName == router.Name && entry.DeviceId == router.Id);
         Assert.Single(_alerts);
         Assert.Equal(3, (await _storage.LoadUptimeAsync(DateTimeOffset.UtcNow.AddMinutes(-1)))["router"].TotalSamples);
     }

@@ -126,6 +126,11 @@ public partial class MainWindow : Window
             _licenseState = await _licenseService.ValidateInstalledLicenseAsync(_config.App, force: true);
             await _storage.SaveConfigAsync(_config);
             UpdateLicenseUi();
+            if (_licenseState.IsValid && _engine is null)
+            {
+                await EnableMonitoringAfterLicenseAsync();
+            }
+
             UpdateCounts();
             AccountLicenseStatusText.Text = _licenseState.IsValid ? "Статус лицензии обновлен." : _licenseState.Message;
         }
@@ -237,6 +242,8 @@ public partial class MainWindow : Window
         await RefreshIncidentsAsync();
         await RefreshUptimeAsync();
         _statsTimer.Start();
+        RestartCloudTimer();
+        RestartDiscoveryAutoScanTimer();
         UpdateCounts();
     }
 
