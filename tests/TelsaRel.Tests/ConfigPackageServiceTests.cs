@@ -58,6 +58,32 @@ public sealed class ConfigPackageServiceTests
     }
 
     [Fact]
+    public void Merge_KeepsTheLocalLicenceAndBrandingFieldsAfterAStrip()
+    {
+        var existing = DefaultConfigFactory.Create();
+        existing.App.TrialEmail = "club@example.org";
+        existing.App.TrialContactName = "Иван";
+        existing.App.LastLicenseOnlineCheckUtc = DateTimeOffset.UtcNow.AddHours(-1);
+        existing.App.LicenseGraceUntilUtc = DateTimeOffset.UtcNow.AddDays(7);
+        existing.App.LicenseLastSeenUtc = DateTimeOffset.UtcNow;
+        existing.App.LicenseGraceToken = "grace-token";
+        existing.App.BrandLogoPath = "branding/logo.png";
+        existing.App.BrandAvatarPath = "branding/avatar.png";
+        ConfigFileService.Normalize(existing);
+
+        var stripped = ConfigPackageService.CreatePackage(existing, "tech", "", includeProtectedSecrets: false);
+        ConfigPackageService.MergeMissingProtectedSecrets(stripped.Config, existing);
+
+        var app = stripped.Config.App;
+        Assert.Equal(
+            [existing.App.TrialEmail, existing.App.TrialContactName, existing.App.LicenseGraceToken, existing.App.BrandLogoPath, existing.App.BrandAvatarPath],
+            [app.TrialEmail, app.TrialContactName, app.LicenseGraceToken, app.BrandLogoPath, app.BrandAvatarPath]);
+        Assert.Equal(
+            [existing.App.LastLicenseOnlineCheckUtc, existing.App.LicenseGraceUntilUtc, existing.App.LicenseLastSeenUtc],
+            [app.LastLicenseOnlineCheckUtc, app.LicenseGraceUntilUtc, app.LicenseLastSeenUtc]);
+    }
+
+    [Fact]
     public void Diff_NamesAddedRemovedAndChangedDevices()
     {
         var before = DefaultConfigFactory.Create();

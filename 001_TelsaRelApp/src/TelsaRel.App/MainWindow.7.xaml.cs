@@ -130,6 +130,10 @@ public partial class MainWindow : Window
             {
                 await EnableMonitoringAfterLicenseAsync();
             }
+            else if (!_licenseState.IsValid)
+            {
+                await StopMonitoringWithoutLicenseAsync();
+            }
 
             UpdateCounts();
             AccountLicenseStatusText.Text = _licenseState.IsValid ? "Статус лицензии обновлен." : _licenseState.Message;
@@ -170,12 +174,7 @@ public partial class MainWindow : Window
             _config.App.LicenseGraceToken = "";
             await _storage.SaveConfigAsync(_config);
             _licenseState = LicenseValidationResult.Invalid("Программа не активирована.");
-            _statsTimer.Stop();
-            _cloudTimer.Stop();
-            if (_engine is not null)
-            {
-                await _engine.StopAsync();
-            }
+            await StopMonitoringWithoutLicenseAsync();
 
             UpdateLicenseUi();
             UpdateCounts();
@@ -245,6 +244,17 @@ public partial class MainWindow : Window
         RestartCloudTimer();
         RestartDiscoveryAutoScanTimer();
         UpdateCounts();
+    }
+
+    private async Task StopMonitoringWithoutLicenseAsync()
+    {
+        _statsTimer.Stop();
+        _cloudTimer.Stop();
+        _discoveryAutoScanTimer.Stop();
+        if (_engine is not null)
+        {
+            await _engine.StopAsync();
+        }
     }
 
     private void SetAccountLicenseBusy(bool isBusy, string status = "")

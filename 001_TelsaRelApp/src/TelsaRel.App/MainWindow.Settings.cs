@@ -167,8 +167,8 @@ public partial class MainWindow
 
         DeleteBrandingAsset(_config.App.BrandLogoPath);
         DeleteBrandingAsset(_config.App.BrandAvatarPath);
-        _config.App.BrandDisplayName = "";
-        _config.App.BrandSubtitle = "";
+        BrandNameBox.Text = "";
+        BrandSubtitleBox.Text = "";
         _config.App.BrandLogoPath = "";
         _config.App.BrandAvatarPath = "";
         await SaveBrandingConfigAsync();
@@ -312,6 +312,8 @@ public partial class MainWindow
             ConfigPackageService.MergeMissingProtectedSecrets(importedPackage.Config, _config);
             _config = importedPackage.Config;
             await SaveConfigAndRebuildAsync("Импорт конфигурации", bumpRevision: true);
+            LoadSettingsIntoUi();
+            UpdateTechnicalUi();
             await _storage.AddEventAsync(new EventLogEntry
             {
                 Level = EventLevel.Info,
@@ -511,6 +513,8 @@ public partial class MainWindow
         ConfigPackageService.MergeMissingProtectedSecrets(target.Config, _config);
         _config = target.Config;
         await SaveConfigAndRebuildAsync($"Откат к ревизии {target.RevisionNumber}", bumpRevision: true);
+        LoadSettingsIntoUi();
+        UpdateTechnicalUi();
         await _storage.AddEventAsync(new EventLogEntry
         {
             Level = EventLevel.Info,

@@ -176,6 +176,14 @@ public static class ConfigPackageService
             imported.App.TechnicalPassword = existing.App.TechnicalPassword;
         }
         imported.App.InstallationTokenProtected = existing.App.InstallationTokenProtected;
+        imported.App.TrialEmail = existing.App.TrialEmail;
+        imported.App.TrialContactName = existing.App.TrialContactName;
+        imported.App.LastLicenseOnlineCheckUtc = existing.App.LastLicenseOnlineCheckUtc;
+        imported.App.LicenseGraceUntilUtc = existing.App.LicenseGraceUntilUtc;
+        imported.App.LicenseLastSeenUtc = existing.App.LicenseLastSeenUtc;
+        imported.App.LicenseGraceToken = existing.App.LicenseGraceToken;
+        imported.App.BrandLogoPath = existing.App.BrandLogoPath;
+        imported.App.BrandAvatarPath = existing.App.BrandAvatarPath;
 
         var existingUsers = existing.App.Users
             .Where(user => !string.IsNullOrWhiteSpace(user.Username))

@@ -12,7 +12,8 @@ public sealed class AppConfig
 public enum InstallationMode
 {
     Primary,
-    Mirror
+    Mirror,
+    VpnDuplicate
 }
 
 public sealed class AppSettings
