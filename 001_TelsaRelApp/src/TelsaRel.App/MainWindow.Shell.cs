@@ -256,7 +256,12 @@ public partial class MainWindow
         _licenseInstallationText!.Text = string.IsNullOrWhiteSpace(settings.InstallationName)
             ? settings.InstallationId
             : $"{settings.InstallationName} ({settings.InstallationId})";
-        _licenseModeText!.Text = settings.InstallationMode == InstallationMode.Mirror ? "Зеркало: только просмотр" : "Основная установка";
+        _licenseModeText!.Text = settings.InstallationMode switch
+        {
+            InstallationMode.Mirror => "Зеркало: только просмотр",
+            InstallationMode.VpnDuplicate => "Дубль через VPN",
+            _ => "Основная установка"
+        };
         _licensePlanText!.Text = string.IsNullOrWhiteSpace(license?.LicenseType) ? "нет данных" : license.LicenseType;
         _licenseExpiresText!.Text = license is null ? "нет данных" : license.ExpiresUtc is null ? "бессрочно" : FormatLocal(license.ExpiresUtc);
         _licenseDeviceLimitText!.Text = license is null
