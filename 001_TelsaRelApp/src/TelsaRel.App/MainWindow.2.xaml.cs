@@ -43,7 +43,11 @@ public partial class MainWindow : Window
         _engine.DeviceChanged += _ => UpdateCounts();
         _engine.IncidentChanged += UpsertIncident;
         _engine.EventAdded += AddEventToUi;
-        _engine.AlertRaised += notification => _notificationService?.ShowAlert(notification);
+        _engine.AlertRaised += notification =>
+        {
+            _toastIncidentIds.Add(notification.Incident.Id);
+            _notificationService?.ShowAlert(notification);
+        };
         RefreshWebPanelServer();
         _devices.Clear();
         foreach (var device in _engine.DeviceStates)

@@ -324,7 +324,7 @@ public partial class MainWindow
     private void OpenTreeDevice_Click(object sender, RoutedEventArgs e)
     {
         if (NetworkTree.SelectedItem is not NetworkTreeNode node) return;
-        DevicesGrid.SelectedItem = node.State;
+        SelectTreeDeviceInGrid(node.State);
         DevicesGrid.ScrollIntoView(node.State);
         ShowTab(MonitoringTab);
         UpdateTechnicalUi();
@@ -333,8 +333,19 @@ public partial class MainWindow
     private void EditTreeDevice_Click(object sender, RoutedEventArgs e)
     {
         if (NetworkTree.SelectedItem is not NetworkTreeNode node) return;
-        DevicesGrid.SelectedItem = node.State;
+        SelectTreeDeviceInGrid(node.State);
         EditDevice_Click(sender, e);
+    }
+
+    /// <summary>The grid selects only rows its filter shows: a tree device that the group filter or search hides clears them first.</summary>
+    private void SelectTreeDeviceInGrid(DeviceRuntimeState state)
+    {
+        if (!_devicesView.PassesFilter(state))
+        {
+            MonitoringGroupFilterBox.SelectedIndex = 0;
+            DeviceSearchBox.Text = "";
+        }
+        DevicesGrid.SelectedItem = state;
     }
 
     private async void AddChildTreeDevice_Click(object sender, RoutedEventArgs e)

@@ -74,7 +74,11 @@ public partial class MainWindow : Window
 
         foreach (var state in states)
         {
-            EnableChecksIfAllDisabled(state);
+            if (EnableChecksIfAllDisabled(state))
+            {
+                await _storage.SaveConfigAsync(_config);
+            }
+
             await _engine.SetMaintenanceAsync(state, TimeSpan.Zero, actor);
             await _engine.SetMutedAsync(state, false, actor);
         }
@@ -241,6 +245,11 @@ public partial class MainWindow : Window
         }
 
         var checksWereEnabled = EnableChecksIfAllDisabled(state);
+        if (checksWereEnabled)
+        {
+            await _storage.SaveConfigAsync(_config);
+        }
+
         await _engine.SetMaintenanceAsync(state, TimeSpan.Zero, CurrentActor);
         await _engine.SetMutedAsync(state, false, CurrentActor);
         if (checksWereEnabled && !_serviceMode)

@@ -271,14 +271,22 @@ public partial class MainWindow
 
     private async Task RefreshIncidentsAsync()
     {
-        _incidents.Clear();
         var incidents = await _storage.LoadRecentIncidentsAsync(200);
+        var selectedId = (IncidentsGrid.SelectedItem as IncidentViewModel)?.Id;
+        var (adminText, commentText) = (IncidentAdminBox.Text, IncidentCommentBox.Text);
+        _incidents.Clear();
         foreach (var incident in incidents)
         {
             _incidents.Add(CreateIncidentViewModel(incident));
         }
 
         _incidentsView.Refresh();
+        IncidentsGrid.SelectedItem = _incidents.FirstOrDefault(incident => incident.Id == selectedId);
+        if (IncidentsGrid.SelectedItem != null)
+        {
+            (IncidentAdminBox.Text, IncidentCommentBox.Text) = (adminText, commentText);
+        }
+
         SelectFirstVisibleIncidentIfNeeded();
         UpdateIncidentFiltersUi();
         if (_incidents.Count > 0 && IncidentsGrid.SelectedItem == null)

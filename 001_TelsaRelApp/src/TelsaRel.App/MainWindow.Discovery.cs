@@ -300,6 +300,14 @@ public partial class MainWindow : Window
         {
             DiscoveryResultsGrid.SelectedItem = device;
             DiscoveryResultsGrid.ScrollIntoView(device);
+            System.Windows.MessageBox.Show(
+                this,
+                $"IP: {device.IpAddress}\nMAC: {device.MacAddress}\nИмя: {device.Hostname}\nПроизводитель: {device.Vendor}\n" +
+                $"Тип: {device.PredictedType}, уверенность {device.ConfidenceText}\nСервисы: {device.ServicesText}\n" +
+                $"Статус: {device.MonitoringStatusText} ({device.ActionHint})\nВиден: {device.LastSeenText}",
+                "Поиск устройств",
+                System.Windows.MessageBoxButton.OK,
+                System.Windows.MessageBoxImage.Information);
         }
     }
 

@@ -299,6 +299,33 @@ public partial class MainWindow
         UpdateCounts();
     }
 
+    /// <summary>An alert toast clicked while the app runs: "Принял" acknowledges as the alert window does; then, as after "Открыть", the incident is shown selected.</summary>
+    private void AlertToast_Activated(string action, string incidentId) => Dispatcher.InvokeAsync(async () =>
+    {
+        var incident = _incidents.FirstOrDefault(item => item.Id.Equals(incidentId, StringComparison.OrdinalIgnoreCase));
+        if (action == "ack" && incident is not null)
+        {
+            await AcknowledgeIncidentFromAlertAsync(incident.Incident);
+        }
+
+        ShowMainWindow();
+        ShowTab(IncidentsTab);
+        if (incident is null)
+        {
+            return;
+        }
+
+        if (!_incidentsView.Contains(incident))
+        {
+            _incidentFilter = incident.IsResolved ? "Resolved" : "Active";
+            _incidentsView.Refresh();
+            UpdateIncidentFiltersUi();
+        }
+
+        IncidentsGrid.SelectedItem = incident;
+        IncidentsGrid.ScrollIntoView(incident);
+    });
+
     private void ShowMainWindow()
     {
         Show();

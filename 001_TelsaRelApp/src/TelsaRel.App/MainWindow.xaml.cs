@@ -200,6 +200,7 @@ public partial class MainWindow : Window
             await EnsureConfigVersionHistoryAsync();
             _notificationDispatcher = new NotificationDispatcher(() => _config, _storage);
             _notificationService = new NotificationService(() => _config, AcknowledgeIncidentFromAlertAsync, ShowMainWindow, _notificationDispatcher, IsSoundAllowed);
+            WindowsToastService.AlertActivated += AlertToast_Activated;
             CreateTrayIcon();
             if (_trayIcon is not null)
             {

@@ -1,5 +1,6 @@
 using System.Security;
 using System.Text;
+using System.Web;
 using Windows.Data.Xml.Dom;
 using Windows.UI.Notifications;
 using TelsaRel.App.Monitoring;
@@ -10,6 +11,12 @@ namespace TelsaRel.App.Services;
 public static class WindowsToastService
 {
     public const string AppUserModelId = "RENVETRA.NetWatch";
+
+    /// <summary>The alert toasts shown (by tag, both callers run on the UI thread), held so that their Activated handlers live while they can be clicked.</summary>
+    private static readonly Dictionary<string, ToastNotification> ShownAlerts = new();
+
+    /// <summary>A click on an alert toast or its button while the app runs: the action ("open" or "ack") and the incident's Id, on a thread-pool thread.</summary>
+    public static event Action<string, string>? AlertActivated;
 
     public static bool ShowInfo(string title, string body, string tag = "system")
     {
@@ -55,6 +62,12 @@ public static class WindowsToastService
                 Group = "incidents",
                 ExpirationTime = DateTimeOffset.Now.AddMinutes(15)
             };
+            toast.Activated += (_, args) =>
+            {
+                var arguments = HttpUtility.ParseQueryString((args as ToastActivatedEventArgs)?.Arguments ?? "");
+                AlertActivated?.Invoke(arguments["action"] ?? "open", arguments["incidentId"] ?? incident.Id);
+            };
+            ShownAlerts[toast.Tag] = toast;
             ToastNotificationManager.CreateToastNotifier(AppUserModelId).Show(toast);
             return true;
         }
