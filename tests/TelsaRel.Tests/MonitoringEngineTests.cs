@@ -160,6 +160,78 @@ public sealed class MonitoringEngineTests : IDisposable
         Assert.Equal(2, _alerts.Count);
     }
 
+    [Fact]
+    public async Task AssignmentWrittenToStorage_SurvivesTheEnginesNextSave()
+    {
+        var port = NetworkCheckRunnerTests.FreeTcpPort();
+        var engine = await CreateEngineAsync(Device("router", port));
+        await engine.ForceCheckAsync(engine.DeviceStates[0]);
+        var copy = Assert.Single(await _storage.LoadActiveIncidentsAsync()); // as the incidents grid holds it after a refresh
+        (copy.AcknowledgedBy, copy.AdminComment) = ("Иван", "Заменить кабель");
+        copy.EventHistory.Add($"{DateTimeOffset.Now:g}: назначено (Иван)");
+        await _storage.InsertOrUpdateIncidentAsync(copy);
+
+        Open(port);
+        await engine.ForceCheckAsync(engine.DeviceStates[0]);
+
+        var resolved = Assert.Single(await _storage.LoadRecentIncidentsAsync(5));
+        Assert.Equal(IncidentState.Resolved, resolved.State);
+        Assert.Equal(("Иван", "Заменить кабель"), (resolved.AcknowledgedBy, resolved.AdminComment));
+        Assert.Contains(copy.EventHistory.Last(), resolved.EventHistory);
+    }
+
+    [Fact]
+    public async Task AcknowledgementWrittenToStorage_StopsTheReminders()
+    {
+        var engine = await CreateEngineAsync(Device("router", NetworkCheckRunnerTests.FreeTcpPort()));
+        _config.App.RepeatAlertMinutes = [1];
+        await engine.StartAsync();
+        await WaitForAsync(() => _alerts.Count == 1);
+
+        // the desktop's engine, built but not started while the service runs, accepts the incident
+        var desktop = new MonitoringEngine(_config, _storage, _runner, await _storage.LoadActiveIncidentsAsync(), action => action());
+        await desktop.AcknowledgeIncidentAsync(Assert.Single(await _storage.LoadActiveIncidentsAsync()), "Оператор", "");
+        var incident = _alerts.Single().Incident;
+        incident.StartedAtUtc -= TimeSpan.FromMinutes(2); // the reminder is due: the engine reads the acknowledgement instead
+        await WaitForAsync(() => incident.State == IncidentState.Acknowledged);
+        await engine.StopAsync();
+
+        Assert.Single(_alerts);
+        Assert.Equal("Оператор", incident.AcknowledgedBy);
+    }
+
+    [Fact]
+    public async Task StoppedEngine_OpensNoIncidentOnRestore()
+    {
+        var engine = await CreateEngineAsync(Device("router", NetworkCheckRunnerTests.FreeTcpPort()));
+        var router = engine.DeviceStates[0];
+        await engine.SetMutedAsync(router, true, "Админ");
+        await engine.ForceCheckAsync(router); // a failed result while muted: the samples the window restores on
+
+        await engine.SetMutedAsync(router, false, "Админ");
+
+        Assert.Equal(DeviceStatus.Critical, router.Status);
+        Assert.False((await StoredDeviceAsync()).IsMuted);
+        Assert.Contains(_events, entry => entry.Message == "Заглушение снято");
+        Assert.Empty(await _storage.LoadActiveIncidentsAsync());
+        Assert.Empty(_alerts);
+    }
+
+    [Fact]
+    public async Task DeviceLeftOutOfTheConfig_HasItsIncidentResolved()
+    {
+        var engine = await CreateEngineAsync(Device("router", NetworkCheckRunnerTests.FreeTcpPort()));
+        await engine.ForceCheckAsync(engine.DeviceStates[0]);
+        _config.Devices.Clear(); // the device is deleted and the engine built anew
+
+        var active = await _storage.LoadActiveIncidentsAsync();
+        using var rebuilt = new MonitoringEngine(_config, _storage, _runner, active, action => action());
+
+        await WaitForAsync(() => active[0].State == IncidentState.Resolved);
+        Assert.Empty(await _storage.LoadActiveIncidentsAsync());
+        Assert.Contains(await _storage.LoadRecentEventsAsync(5), entry => entry.Level == EventLevel.Recovery && entry.DeviceId == "router");
+    }
+
     private async Task<MonitoringEngine> CreateEngineAsync(params DeviceConfig[] devices)
     {
         _storage = new SqliteStorage(Path.Combine(TestData.NewDirectory(), "telsarel.db"));
