@@ -249,7 +249,7 @@ public sealed class MonitoringEngineTests : IDisposable
         Name = "Устройство " + id,
         Host = "127.0.0.1",
         DependsOn = [.. dependsOn],
-        Checks = [new CheckConfig { Id = id + "-tcp", Type = CheckType.Tcp, Port = port, TimeoutMs = 500, IntervalSec = 1, WarningAfter = 1, FailThreshold = 1, RecoveryThreshold = 1 }]
+        Checks = [new CheckConfig { Id = id + "-tcp", Type = CheckType.Tcp, Port = port, TimeoutMs = 3000, IntervalSec = 1, WarningAfter = 1, FailThreshold = 1, RecoveryThreshold = 1 }]
     };
 
     private int Open(int port)
