@@ -23,6 +23,7 @@ public sealed class AccessControlTests
     public void Authenticate_ChecksPasswordsEnabledUsersAndTheTechnicalFallback()
     {
         var settings = Settings();
+        Assert.DoesNotContain("tech-pass", settings.TechnicalPassword); // kept protected, not in plain text
 
         var olga = AccessControl.Authenticate(settings, " Olga ", "olga-pass");
         Assert.Equal(("olga", "Ольга", UserRole.Operator, false), (olga!.Username, olga.DisplayName, olga.Role, olga.IsTechnicalLogin));

@@ -40,6 +40,27 @@ public sealed class MonitoringServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task Start_WhileTheDatabaseCannotBeRead_KeepsTheServiceUpAndStartsOnceItCan()
+    {
+        AppPaths.Ensure();
+        await File.WriteAllTextAsync(AppPaths.DatabasePath, new string('x', 4096));
+        using var worker = new MonitoringWorker();
+        await worker.StartAsync(CancellationToken.None);
+        await Task.Delay(1000);
+        Assert.False(worker.ExecuteTask!.IsCompleted);
+
+        File.Delete(AppPaths.DatabasePath);
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools(); // the pooled connections still hold the unreadable file
+        for (var waited = 0; waited < 200 && worker.LicenseState.Message == "Лицензия ещё не проверена."; waited++)
+        {
+            await Task.Delay(100);
+        }
+
+        await worker.StopAsync(CancellationToken.None);
+        Assert.Contains("Программа не активирована.", worker.LicenseState.Message);
+    }
+
+    [Fact]
     public async Task Poller_AnswersTheConfiguredChat_RunsButtons_AndHandlesEachUpdateOnce()
     {
         using var bed = await NotificationTestBed.CreateAsync();

@@ -407,6 +407,7 @@ public partial class MainWindow : Window
         }
 
         var selected = StatsGrid.SelectedItem as DeviceRuntimeState ?? _devices.FirstOrDefault();
+        var version = ++_latencyChartVersion;
         LatencyChartCanvas.Children.Clear();
         var width = Math.Max(520, LatencyChartCanvas.ActualWidth > 0 ? LatencyChartCanvas.ActualWidth : 620);
         var chart = new ChartLayout { owner = this, width = width };
@@ -421,6 +422,11 @@ public partial class MainWindow : Window
         var period = GetLatencyChartPeriod();
         LatencyChartTitle.Text = $"Задержка: {selected.Name} · {period.Label}";
         var points = (await _storage.LoadLatencySeriesAsync(selected.Id, period.From, 800)).Where(point => point.ResponseMs.HasValue).ToList();
+        if (version != _latencyChartVersion)
+        {
+            return;
+        }
+
         var height = Math.Max(78, LatencyChartCanvas.ActualHeight > 0 ? LatencyChartCanvas.ActualHeight : 82);
         const double left = 44;
         const double right = 16;

@@ -25,11 +25,18 @@ public partial class MainWindow
         await RefreshUptimeAsync();
         var path = PromptExportPath($"netwatch-stats-24h-{DateTime.Now:yyyyMMdd-HHmmss}.{format}", format);
         if (string.IsNullOrWhiteSpace(path)) return;
-        if (format.Equals("csv", StringComparison.OrdinalIgnoreCase))
-            await ExportService.ExportStatsCsvAsync(path, _devices);
-        else
-            await ExportService.ExportStatsJsonAsync(path, _devices);
-        MessageBox.Show(this, "Статистика экспортирована.", "RENVETRA NetWatch", MessageBoxButton.OK, MessageBoxImage.Information);
+        try
+        {
+            if (format.Equals("csv", StringComparison.OrdinalIgnoreCase))
+                await ExportService.ExportStatsCsvAsync(path, _devices);
+            else
+                await ExportService.ExportStatsJsonAsync(path, _devices);
+            MessageBox.Show(this, "Статистика экспортирована.", "RENVETRA NetWatch", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+        catch (Exception exception)
+        {
+            MessageBox.Show(this, exception.Message, "Экспорт", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private async Task ExportReportAsync(string format)
@@ -37,11 +44,18 @@ public partial class MainWindow
         await RefreshUptimeAsync();
         var path = PromptReportPath($"netwatch-report-{DateTime.Now:yyyyMMdd-HHmmss}.{format}", format);
         if (string.IsNullOrWhiteSpace(path)) return;
-        if (format.Equals("html", StringComparison.OrdinalIgnoreCase))
-            await ReportService.ExportHtmlAsync(path, _config.App.ClubName, _devices, _incidents, _events);
-        else
-            await ReportService.ExportPdfAsync(path, _config.App.ClubName, _devices, _incidents);
-        MessageBox.Show(this, $"Report exported: {path}", "RENVETRA NetWatch", MessageBoxButton.OK, MessageBoxImage.Information);
+        try
+        {
+            if (format.Equals("html", StringComparison.OrdinalIgnoreCase))
+                await ReportService.ExportHtmlAsync(path, _config.App.ClubName, _devices, _incidents, _events);
+            else
+                await ReportService.ExportPdfAsync(path, _config.App.ClubName, _devices, _incidents);
+            MessageBox.Show(this, $"Report exported: {path}", "RENVETRA NetWatch", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+        catch (Exception exception)
+        {
+            MessageBox.Show(this, exception.Message, "Экспорт", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private string? PromptExportPath(string fileName, string format)

@@ -240,7 +240,7 @@ public partial class MainWindow
         {
             var column = StatsGrid.Columns[index];
             column.Header = header;
-            column.Width = new DataGridLength(width);
+            column.Width = isFillColumn ? new DataGridLength(width, DataGridLengthUnitType.Star) : new DataGridLength(width);
             column.MinWidth = minWidth;
 
             if (column is DataGridTextColumn textColumn)

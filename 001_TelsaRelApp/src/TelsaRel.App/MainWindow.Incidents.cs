@@ -214,6 +214,7 @@ public partial class MainWindow
             .OrderBy(device => device.StatusRank)
             .ThenBy(device => device.IpAddress, StringComparer.OrdinalIgnoreCase);
 
+        _discoveryDevices.Clear();
         foreach (var device in devices)
         {
             _discoveryDevices.Add(device);

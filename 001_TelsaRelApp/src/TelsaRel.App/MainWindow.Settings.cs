@@ -347,23 +347,30 @@ public partial class MainWindow
             return;
         }
 
-        var devices = await CsvDeviceImportService.ImportDevicesAsync(dialog.FileName);
-        if (ConfigFileService.TryFindDependencyCycle(
-            new AppConfig
-            {
-                App = _config.App,
-                Notifications = _config.Notifications,
-                Devices = devices
-            },
-            out var cyclePath))
+        try
         {
-            MessageBox.Show(this, "CSV dependency cycle: " + string.Join(" -> ", cyclePath) + ".", "RENVETRA NetWatch", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
+            var devices = await CsvDeviceImportService.ImportDevicesAsync(dialog.FileName);
+            if (ConfigFileService.TryFindDependencyCycle(
+                new AppConfig
+                {
+                    App = _config.App,
+                    Notifications = _config.Notifications,
+                    Devices = devices
+                },
+                out var cyclePath))
+            {
+                MessageBox.Show(this, "CSV dependency cycle: " + string.Join(" -> ", cyclePath) + ".", "RENVETRA NetWatch", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
 
-        _config.Devices = devices;
-        await SaveConfigAndRebuildAsync("Конфигурация изменена", bumpRevision: true);
-        MessageBox.Show(this, $"Imported devices: {devices.Count}", "RENVETRA NetWatch", MessageBoxButton.OK, MessageBoxImage.Information);
+            _config.Devices = devices;
+            await SaveConfigAndRebuildAsync("Конфигурация изменена", bumpRevision: true);
+            MessageBox.Show(this, $"Imported devices: {devices.Count}", "RENVETRA NetWatch", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+        catch (Exception exception)
+        {
+            MessageBox.Show(this, exception.Message, dialog.Title, MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private async void CheckUpdates_Click(object sender, RoutedEventArgs e)
@@ -483,46 +490,53 @@ public partial class MainWindow
             return;
         }
 
-        var versions = await _storage.LoadRecentConfigVersionsAsync(20);
-        var target = versions.FirstOrDefault(version =>
-            !string.Equals(version.Checksum, _config.App.ConfigChecksum, StringComparison.OrdinalIgnoreCase));
-        if (target is null)
+        try
         {
-            MessageBox.Show(this, "Предыдущая версия конфигурации не найдена.", "RENVETRA NetWatch", MessageBoxButton.OK, MessageBoxImage.Information);
-            return;
-        }
+            var versions = await _storage.LoadRecentConfigVersionsAsync(20);
+            var target = versions.FirstOrDefault(version =>
+                !string.Equals(version.Checksum, _config.App.ConfigChecksum, StringComparison.OrdinalIgnoreCase));
+            if (target is null)
+            {
+                MessageBox.Show(this, "Предыдущая версия конфигурации не найдена.", "RENVETRA NetWatch", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
 
-        var diff = ConfigPackageService.Diff(ConfigPackageService.Clone(_config), ConfigPackageService.Clone(target.Config));
-        var diffText = diff.ToDisplayText();
-        var apply = MessageBox.Show(
-            this,
-            $"Откатить конфигурацию к ревизии {target.RevisionNumber} от {target.CreatedAtUtc.ToLocalTime():dd.MM.yyyy HH:mm}?" +
-            Environment.NewLine + Environment.NewLine +
-            diffText +
-            Environment.NewLine + Environment.NewLine +
-            "Перед откатом будет создан backup.",
-            "Откат конфигурации",
-            MessageBoxButton.OKCancel,
-            MessageBoxImage.Question);
-        if (apply != MessageBoxResult.OK)
-        {
-            return;
-        }
+            var diff = ConfigPackageService.Diff(ConfigPackageService.Clone(_config), ConfigPackageService.Clone(target.Config));
+            var diffText = diff.ToDisplayText();
+            var apply = MessageBox.Show(
+                this,
+                $"Откатить конфигурацию к ревизии {target.RevisionNumber} от {target.CreatedAtUtc.ToLocalTime():dd.MM.yyyy HH:mm}?" +
+                Environment.NewLine + Environment.NewLine +
+                diffText +
+                Environment.NewLine + Environment.NewLine +
+                "Перед откатом будет создан backup.",
+                "Откат конфигурации",
+                MessageBoxButton.OKCancel,
+                MessageBoxImage.Question);
+            if (apply != MessageBoxResult.OK)
+            {
+                return;
+            }
 
-        var backupPath = BackupService.CreateBackup("before_rollback");
-        ConfigPackageService.MergeMissingProtectedSecrets(target.Config, _config);
-        _config = target.Config;
-        await SaveConfigAndRebuildAsync($"Откат к ревизии {target.RevisionNumber}", bumpRevision: true);
-        LoadSettingsIntoUi();
-        UpdateTechnicalUi();
-        await _storage.AddEventAsync(new EventLogEntry
+            var backupPath = BackupService.CreateBackup("before_rollback");
+            ConfigPackageService.MergeMissingProtectedSecrets(target.Config, _config);
+            _config = target.Config;
+            await SaveConfigAndRebuildAsync($"Откат к ревизии {target.RevisionNumber}", bumpRevision: true);
+            LoadSettingsIntoUi();
+            UpdateTechnicalUi();
+            await _storage.AddEventAsync(new EventLogEntry
+            {
+                Level = EventLevel.Info,
+                Message = "Конфигурация откатана",
+                Details = $"Revision {target.RevisionNumber}; backup: {backupPath ?? "не создан"}"
+            });
+            await LoadRecentEventsAsync();
+            MessageBox.Show(this, "Конфигурация откатана.", "RENVETRA NetWatch", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+        catch (Exception exception)
         {
-            Level = EventLevel.Info,
-            Message = "Конфигурация откатана",
-            Details = $"Revision {target.RevisionNumber}; backup: {backupPath ?? "не создан"}"
-        });
-        await LoadRecentEventsAsync();
-        MessageBox.Show(this, "Конфигурация откатана.", "RENVETRA NetWatch", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(this, exception.Message, "Откат конфигурации", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private async void TestNotification_Click(object sender, RoutedEventArgs e)
@@ -595,16 +609,23 @@ public partial class MainWindow
             return;
         }
 
-        var events = await _storage.LoadRecentEventsAsync(int.MaxValue);
-        if (format.Equals("csv", StringComparison.OrdinalIgnoreCase))
+        try
         {
-            await ExportService.ExportEventsCsvAsync(path, events);
-        }
-        else
-        {
-            await ExportService.ExportEventsJsonAsync(path, events);
-        }
+            var events = await _storage.LoadRecentEventsAsync(int.MaxValue);
+            if (format.Equals("csv", StringComparison.OrdinalIgnoreCase))
+            {
+                await ExportService.ExportEventsCsvAsync(path, events);
+            }
+            else
+            {
+                await ExportService.ExportEventsJsonAsync(path, events);
+            }
 
-        MessageBox.Show(this, "Журнал экспортирован.", "RENVETRA NetWatch", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(this, "Журнал экспортирован.", "RENVETRA NetWatch", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+        catch (Exception exception)
+        {
+            MessageBox.Show(this, exception.Message, "Экспорт", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 }

@@ -97,6 +97,7 @@ public partial class MainWindow : Window
     private bool _loadingSettingsUi;
     private bool _cloudSyncInProgress;
     private double _clubMapZoom = 1d;
+    private int _latencyChartVersion;
     private string _incidentFilter = "Active";
     private bool _sidebarCollapsed;
     private CancellationTokenSource? _discoveryScanCts;

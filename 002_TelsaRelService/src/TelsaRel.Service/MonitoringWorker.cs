@@ -32,10 +32,24 @@ public sealed class MonitoringWorker : BackgroundService
     {
         try
         {
-            await InitializeAsync(stoppingToken);
+            var initialized = false;
             while (!stoppingToken.IsCancellationRequested)
             {
-                await TickAsync(stoppingToken);
+                try
+                {
+                    if (!initialized)
+                    {
+                        await InitializeAsync(stoppingToken);
+                        initialized = true;
+                    }
+
+                    await TickAsync(stoppingToken);
+                }
+                catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
+                {
+                    Serilog.Log.Error(ex, "Ошибка службы мониторинга, повтор через {Interval}", TickInterval);
+                }
+
                 await Task.Delay(TickInterval, stoppingToken);
             }
         }

@@ -67,6 +67,11 @@ public static class WindowsToastService
                 var arguments = HttpUtility.ParseQueryString((args as ToastActivatedEventArgs)?.Arguments ?? "");
                 AlertActivated?.Invoke(arguments["action"] ?? "open", arguments["incidentId"] ?? incident.Id);
             };
+            foreach (var expired in ShownAlerts.Where(pair => pair.Value.ExpirationTime < DateTimeOffset.Now).Select(pair => pair.Key).ToList())
+            {
+                ShownAlerts.Remove(expired);
+            }
+
             ShownAlerts[toast.Tag] = toast;
             ToastNotificationManager.CreateToastNotifier(AppUserModelId).Show(toast);
             return true;

@@ -17,7 +17,7 @@ public partial class PasswordDialog
             .Select(user => user.Username)
             .OrderBy(user => user)
             .ToList();
-        UserBox.Text = settings.Users.Any(user => user.Username.Equals("admin", StringComparison.OrdinalIgnoreCase))
+        UserBox.Text = settings.Users.Any(user => user.IsEnabled && user.Username.Equals("admin", StringComparison.OrdinalIgnoreCase))
             ? "admin"
             : settings.Users.FirstOrDefault(user => user.IsEnabled)?.Username ?? "";
         Loaded += (_, _) => PasswordBox.Focus();

@@ -230,7 +230,7 @@ public sealed class ConfigFileService
             settings.InstallationTokenProtected = $"tok_{Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant()}";
         }
         settings.InstallationTokenProtected = SecretProtector.Protect(settings.InstallationTokenProtected);
-        settings.TechnicalPassword = string.IsNullOrWhiteSpace(settings.TechnicalPassword) ? "admin" : settings.TechnicalPassword;
+        settings.TechnicalPassword = SecretProtector.Protect(string.IsNullOrWhiteSpace(settings.TechnicalPassword) ? "admin" : settings.TechnicalPassword);
         settings.BrandDisplayName = NormalizeText(settings.BrandDisplayName);
         settings.BrandSubtitle = NormalizeText(settings.BrandSubtitle);
         settings.BrandLogoPath = NormalizeBrandingPath(settings.BrandLogoPath);

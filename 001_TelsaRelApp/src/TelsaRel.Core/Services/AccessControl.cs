@@ -52,8 +52,9 @@ public static class AccessControl
         if (string.IsNullOrWhiteSpace(normalizedName) ||
             normalizedName.Equals("admin", StringComparison.OrdinalIgnoreCase))
         {
-            if (!string.IsNullOrEmpty(settings.TechnicalPassword) &&
-                settings.TechnicalPassword == password)
+            var technicalPassword = SecretProtector.Unprotect(settings.TechnicalPassword);
+            if (!string.IsNullOrEmpty(technicalPassword) &&
+                technicalPassword == password)
             {
                 return new AuthenticatedUser("admin", "Администратор", UserRole.Administrator, true);
             }

@@ -50,10 +50,11 @@ public sealed class WebPanelServer : IDisposable
         Stop();
         _port = port;
         _cts = new CancellationTokenSource();
+        var cancellationToken = _cts.Token;
         _listener = new HttpListener();
         _listener.Prefixes.Add($"http://localhost:{_port}/");
         _listener.Start();
-        _loop = Task.Run(() => ListenAsync(_cts.Token));
+        _loop = Task.Run(() => ListenAsync(cancellationToken));
         Log.Information("Web panel started at {Url}", Url);
     }
 
@@ -149,8 +150,15 @@ public sealed class WebPanelServer : IDisposable
         catch (Exception ex)
         {
             Log.Warning(ex, "Web panel request failed");
-            context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
-            await WriteTextAsync(context, "Internal error", "text/plain; charset=utf-8", cancellationToken);
+            try
+            {
+                context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                await WriteTextAsync(context, "Internal error", "text/plain; charset=utf-8", cancellationToken);
+            }
+            catch (Exception)
+            {
+                context.Response.Abort();
+            }
         }
     }
 

@@ -76,7 +76,16 @@ public sealed class CheckRuntimeState : ObservableObject
     public string LastResponseText => LastResponseMs.HasValue ? $"{LastResponseMs} мс" : "";
     public int ConsecutiveFailures { get => _consecutiveFailures; set => SetProperty(ref _consecutiveFailures, value); }
     public int ConsecutiveSuccesses { get => _consecutiveSuccesses; set => SetProperty(ref _consecutiveSuccesses, value); }
-    public DateTimeOffset? LastCheckedUtc { get => _lastCheckedUtc; set => SetProperty(ref _lastCheckedUtc, value); }
+    public DateTimeOffset? LastCheckedUtc
+    {
+        get => _lastCheckedUtc;
+        set
+        {
+            if (SetProperty(ref _lastCheckedUtc, value))
+                OnPropertyChanged(nameof(HasResult));
+        }
+    }
+
     public DateTimeOffset NextRunUtc { get => _nextRunUtc; set => SetProperty(ref _nextRunUtc, value); }
     public bool HasResult => LastCheckedUtc.HasValue;
 }
@@ -176,7 +185,16 @@ public sealed class DeviceRuntimeState : ObservableObject
     public string LastResponseText => LastResponseMs.HasValue ? $"{LastResponseMs} мс" : "нет ответа";
     public bool DependencySuppressed { get => _dependencySuppressed; set => SetProperty(ref _dependencySuppressed, value); }
     public string DependencyMessage { get => _dependencyMessage; set => SetProperty(ref _dependencyMessage, value); }
-    public string ActiveIncidentId { get => _activeIncidentId; set => SetProperty(ref _activeIncidentId, value); }
+    public string ActiveIncidentId
+    {
+        get => _activeIncidentId;
+        set
+        {
+            if (SetProperty(ref _activeIncidentId, value))
+                OnPropertyChanged(nameof(HasActiveIncident));
+        }
+    }
+
     public double UptimePercent { get => _uptimePercent; set => SetProperty(ref _uptimePercent, value); }
     public int TotalSamples { get => _totalSamples; set => SetProperty(ref _totalSamples, value); }
     public int SuccessSamples { get => _successSamples; set => SetProperty(ref _successSamples, value); }
