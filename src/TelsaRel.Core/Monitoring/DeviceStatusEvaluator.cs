@@ -37,9 +37,9 @@ internal static class DeviceStatusEvaluator
 
         var failedChecks = enabledChecks.Where(IsFailed).ToList();
         var warningChecks = enabledChecks.Where(IsWarned).ToList();
-        var reachableChecks = enabledChecks.FirstOrDefault(IsReachable);
+        var reachableCheck = enabledChecks.FirstOrDefault(IsReachable);
 
-        if (failedChecks.Count > 0 && reachableChecks != null)
+        if (failedChecks.Count > 0 && reachableCheck != null)
         {
             var representativeFailure = failedChecks.FirstOrDefault(check => check.Config.IsCritical) ?? failedChecks[0];
             var critical = failedChecks.Any(check => check.Config.IsCritical);
