@@ -106,8 +106,8 @@ public sealed class ConfigFileService
         var knownTemplateIds = new HashSet<string>(
             config.DeviceTemplates.Select(template => template.Id),
             StringComparer.OrdinalIgnoreCase);
-        var missingDefaults = DefaultConfigFactory.CreateDeviceTemplates();
-        foreach (var template in missingDefaults)
+        var defaultTemplates = DefaultConfigFactory.CreateDeviceTemplates();
+        foreach (var template in defaultTemplates)
         {
             if (!knownTemplateIds.Contains(template.Id))
             {
