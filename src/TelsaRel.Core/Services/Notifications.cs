@@ -225,7 +225,7 @@ RENVETRA NetWatch commands:
     private static string BuildStatus(Monitoring.MonitoringEngine engine)
     {
         var states = engine.DeviceStates;
-        var work = states.Count(device => device.Status is Models.DeviceStatus.Warning or Models.DeviceStatus.Critical or Models.DeviceStatus.Offline);
+        var activeProblems = states.Count(device => device.Status is Models.DeviceStatus.Warning or Models.DeviceStatus.Critical or Models.DeviceStatus.Offline);
         return $"""
 RENVETRA NetWatch status
 Devices: {states.Count}
@@ -235,7 +235,7 @@ Critical/Offline: {states.Count(device => device.Status is Models.DeviceStatus.C
 Maintenance: {states.Count(device => device.Status == Models.DeviceStatus.Maintenance)}
 Muted: {states.Count(device => device.Status == Models.DeviceStatus.Muted)}
 Suppressed: {states.Count(device => device.Status == Models.DeviceStatus.Suppressed)}
-Active problems: {work}
+Active problems: {activeProblems}
 """;
     }
 
