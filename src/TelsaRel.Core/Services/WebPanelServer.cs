@@ -650,8 +650,7 @@ public sealed class WebPanelServer : IDisposable
 
     private async Task<object> BuildStatusAsync(CancellationToken cancellationToken)
     {
-        AppConfig? loadedConfig = await _storage.LoadConfigAsync(cancellationToken);
-        AppConfig config = loadedConfig ?? _configAccessor();
+        AppConfig config = await _storage.LoadConfigAsync(cancellationToken) ?? _configAccessor();
         var incidents = await _storage.LoadActiveIncidentsAsync(cancellationToken);
         var uptime = await _storage.LoadUptimeAsync(DateTimeOffset.UtcNow.AddHours(-24), cancellationToken);
         var devices = config.Devices.Select(device =>
@@ -701,8 +700,7 @@ public sealed class WebPanelServer : IDisposable
 
     private async Task<string> BuildHtmlAsync(CancellationToken cancellationToken)
     {
-        AppConfig? loadedConfig = await _storage.LoadConfigAsync(cancellationToken);
-        AppConfig config = loadedConfig ?? _configAccessor();
+        AppConfig config = await _storage.LoadConfigAsync(cancellationToken) ?? _configAccessor();
         var incidents = await _storage.LoadActiveIncidentsAsync(cancellationToken);
         var uptime = await _storage.LoadUptimeAsync(DateTimeOffset.UtcNow.AddHours(-24), cancellationToken);
         var sb = new StringBuilder();
