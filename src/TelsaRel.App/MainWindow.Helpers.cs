@@ -49,7 +49,7 @@ public partial class MainWindow : Window
         public double width;
     }
 
-    private void AddChartLine(double x1, double y1, double x2, double y2, Brush brush, double thickness, ref ChartLayout a)
+    private void AddChartLine(double x1, double y1, double x2, double y2, Brush brush, double thickness, ref ChartLayout chart)
     {
         LatencyChartCanvas.Children.Add(new Line
         {
@@ -62,14 +62,14 @@ public partial class MainWindow : Window
         });
     }
 
-    private void AddChartLabel(string text, double x, double y, double fontSize, ref ChartLayout a)
+    private void AddChartLabel(string text, double x, double y, double fontSize, ref ChartLayout chart)
     {
         TextBlock textBlock = new TextBlock();
         textBlock.Text = text;
         textBlock.Foreground = Brushes.DimGray;
         textBlock.FontSize = fontSize;
         textBlock.TextTrimming = TextTrimming.CharacterEllipsis;
-        textBlock.MaxWidth = Math.Max(160.0, a.width - x - 12.0);
+        textBlock.MaxWidth = Math.Max(160.0, chart.width - x - 12.0);
 
         Canvas latencyChartCanvas = LatencyChartCanvas;
         latencyChartCanvas.Children.Add(textBlock);
@@ -77,7 +77,7 @@ public partial class MainWindow : Window
         textBlock.SetValue(Canvas.TopProperty, y);
     }
 
-    private void ConfigureDeliveryColumn(int index, string header, string binding, double width, double minWidth, [Optional] [DefaultParameterValue(false)] bool isStar, ref DeliveryColumnSetup a)
+    private void ConfigureDeliveryColumn(int index, string header, string binding, double width, double minWidth, [Optional] [DefaultParameterValue(false)] bool isStar, ref DeliveryColumnSetup setup)
     {
         DataGridTextColumn? val = NotificationDeliveriesGrid.Columns[index] as DataGridTextColumn;
         if (val != null)
@@ -87,26 +87,26 @@ public partial class MainWindow : Window
             {
                 Converter = binding == "TimestampUtc" ? TryFindResource("LocalTime") as IValueConverter : null
             };
-            val.ElementStyle = a.ellipsisStyle;
+            val.ElementStyle = setup.ellipsisStyle;
             val.Width = isStar ? new DataGridLength(width, DataGridLengthUnitType.Star) : new DataGridLength(width);
             val.MinWidth = minWidth;
         }
     }
 
-    private void ConfigureEventColumn(int index, string header, string binding, double width, double minWidth, [Optional] [DefaultParameterValue(false)] bool isStar, ref EventColumnSetup a)
+    private void ConfigureEventColumn(int index, string header, string binding, double width, double minWidth, [Optional] [DefaultParameterValue(false)] bool isStar, ref EventColumnSetup setup)
     {
         DataGridTextColumn? val = EventsGrid.Columns[index] as DataGridTextColumn;
         if (val != null)
         {
             val.Header = header;
             val.Binding = new Binding(binding);
-            val.ElementStyle = a.ellipsisStyle;
+            val.ElementStyle = setup.ellipsisStyle;
             val.Width = isStar ? new DataGridLength(width, DataGridLengthUnitType.Star) : new DataGridLength(width);
             val.MinWidth = minWidth;
         }
     }
 
-    private void ConfigureStatsColumn(int index, string header, string binding, double width, double minWidth, [Optional] [DefaultParameterValue(false)] bool isStar, [Optional] [DefaultParameterValue(null)] string? stringFormat, ref StatsColumnSetup a)
+    private void ConfigureStatsColumn(int index, string header, string binding, double width, double minWidth, [Optional] [DefaultParameterValue(false)] bool isStar, [Optional] [DefaultParameterValue(null)] string? stringFormat, ref StatsColumnSetup setup)
     {
         DataGridTextColumn? obj = StatsGrid.Columns[index] as DataGridTextColumn;
         if (obj != null)
@@ -116,17 +116,17 @@ public partial class MainWindow : Window
             {
                 StringFormat = stringFormat
             };
-            obj.ElementStyle = a.ellipsisStyle;
+            obj.ElementStyle = setup.ellipsisStyle;
             obj.Width = (isStar ? new DataGridLength(width, DataGridLengthUnitType.Star) : new DataGridLength(width));
             obj.MinWidth = minWidth;
         }
     }
 
-    private static bool ContainsQuery(string? value, ref SearchFilter a)
+    private static bool ContainsQuery(string? value, ref SearchFilter filter)
     {
         if (!string.IsNullOrWhiteSpace(value))
         {
-            return value.Contains(a.query, StringComparison.OrdinalIgnoreCase);
+            return value.Contains(filter.query, StringComparison.OrdinalIgnoreCase);
         }
         return false;
     }
