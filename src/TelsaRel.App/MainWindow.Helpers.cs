@@ -79,46 +79,46 @@ public partial class MainWindow : Window
 
     private void ConfigureDeliveryColumn(int index, string header, string binding, double width, double minWidth, [Optional] [DefaultParameterValue(false)] bool isStar, ref DeliveryColumnSetup setup)
     {
-        DataGridTextColumn? val = NotificationDeliveriesGrid.Columns[index] as DataGridTextColumn;
-        if (val != null)
+        DataGridTextColumn? column = NotificationDeliveriesGrid.Columns[index] as DataGridTextColumn;
+        if (column != null)
         {
-            val.Header = header;
-            val.Binding = new Binding(binding)
+            column.Header = header;
+            column.Binding = new Binding(binding)
             {
                 Converter = binding == "TimestampUtc" ? TryFindResource("LocalTime") as IValueConverter : null
             };
-            val.ElementStyle = setup.ellipsisStyle;
-            val.Width = isStar ? new DataGridLength(width, DataGridLengthUnitType.Star) : new DataGridLength(width);
-            val.MinWidth = minWidth;
+            column.ElementStyle = setup.ellipsisStyle;
+            column.Width = isStar ? new DataGridLength(width, DataGridLengthUnitType.Star) : new DataGridLength(width);
+            column.MinWidth = minWidth;
         }
     }
 
     private void ConfigureEventColumn(int index, string header, string binding, double width, double minWidth, [Optional] [DefaultParameterValue(false)] bool isStar, ref EventColumnSetup setup)
     {
-        DataGridTextColumn? val = EventsGrid.Columns[index] as DataGridTextColumn;
-        if (val != null)
+        DataGridTextColumn? column = EventsGrid.Columns[index] as DataGridTextColumn;
+        if (column != null)
         {
-            val.Header = header;
-            val.Binding = new Binding(binding);
-            val.ElementStyle = setup.ellipsisStyle;
-            val.Width = isStar ? new DataGridLength(width, DataGridLengthUnitType.Star) : new DataGridLength(width);
-            val.MinWidth = minWidth;
+            column.Header = header;
+            column.Binding = new Binding(binding);
+            column.ElementStyle = setup.ellipsisStyle;
+            column.Width = isStar ? new DataGridLength(width, DataGridLengthUnitType.Star) : new DataGridLength(width);
+            column.MinWidth = minWidth;
         }
     }
 
     private void ConfigureStatsColumn(int index, string header, string binding, double width, double minWidth, [Optional] [DefaultParameterValue(false)] bool isStar, [Optional] [DefaultParameterValue(null)] string? stringFormat, ref StatsColumnSetup setup)
     {
-        DataGridTextColumn? obj = StatsGrid.Columns[index] as DataGridTextColumn;
-        if (obj != null)
+        DataGridTextColumn? column = StatsGrid.Columns[index] as DataGridTextColumn;
+        if (column != null)
         {
-            obj.Header = header;
-            obj.Binding = new Binding(binding)
+            column.Header = header;
+            column.Binding = new Binding(binding)
             {
                 StringFormat = stringFormat
             };
-            obj.ElementStyle = setup.ellipsisStyle;
-            obj.Width = (isStar ? new DataGridLength(width, DataGridLengthUnitType.Star) : new DataGridLength(width));
-            obj.MinWidth = minWidth;
+            column.ElementStyle = setup.ellipsisStyle;
+            column.Width = (isStar ? new DataGridLength(width, DataGridLengthUnitType.Star) : new DataGridLength(width));
+            column.MinWidth = minWidth;
         }
     }
 
