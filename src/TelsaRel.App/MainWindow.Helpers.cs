@@ -71,8 +71,7 @@ public partial class MainWindow : Window
         textBlock.TextTrimming = TextTrimming.CharacterEllipsis;
         textBlock.MaxWidth = Math.Max(160.0, chart.width - x - 12.0);
 
-        Canvas latencyChartCanvas = LatencyChartCanvas;
-        latencyChartCanvas.Children.Add(textBlock);
+        LatencyChartCanvas.Children.Add(textBlock);
         textBlock.SetValue(Canvas.LeftProperty, x);
         textBlock.SetValue(Canvas.TopProperty, y);
     }
