@@ -18,7 +18,7 @@ public partial class AlertWindow : Window
 		_notification = notification;
 		_acknowledge = acknowledge;
 		_openMainWindow = openMainWindow;
-		((FrameworkElement)this).DataContext = new AlertWindowViewModel(notification);
+		DataContext = new AlertWindowViewModel(notification);
 	}
 
 	private void Open_Click(object sender, RoutedEventArgs e)
